@@ -1,0 +1,15 @@
+using Unity.Collections;
+using System.Collections.Concurrent;
+using UnityEngine;
+using FMCoreTools;
+
+namespace EvnoTro.FMMedia
+{
+    /// <summary>
+    /// Declares no members, so it adds no encoding or decoding.
+    /// </summary>
+    public class FMJPEGCorePlatformWebGL
+    {
+
+    }
+}

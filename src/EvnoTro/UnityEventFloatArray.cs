@@ -1,0 +1,10 @@
+using UnityEngine;
+using FMETP;
+using UnityEngine.UI;
+
+namespace EvnoTro
+{
+	[System.Serializable]
+	public class UnityEventFloatArray : UnityEngine.Events.UnityEvent<float[]>
+	{ }
+}

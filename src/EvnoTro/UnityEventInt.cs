@@ -1,0 +1,9 @@
+using UnityEngine;
+using FMETP;
+using UnityEngine.UI;
+
+namespace EvnoTro
+{
+	[System.Serializable]
+	public class UnityEventInt : UnityEngine.Events.UnityEvent<int> { }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+using FMETP;
+using UnityEngine.UI;
+
+namespace EvnoTro
+{
+	[System.Serializable]
+	public class UnityEventIntArray : UnityEngine.Events.UnityEvent<int[]> { }
+}

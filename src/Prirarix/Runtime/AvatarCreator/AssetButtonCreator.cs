@@ -1,0 +1,14 @@
+using Newtonsoft.Json;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace Prirarix.Runtime.AvatarCreator
+{
+    /// <summary>
+    /// Empty class with no members.
+    /// </summary>
+    public class AssetButtonCreator
+    {
+        
+    }
+}

@@ -1,0 +1,6 @@
+namespace Prirarix.Runtime.AvatarCreator
+{
+    public class LoginWithEmailSelection
+    {
+    }
+}

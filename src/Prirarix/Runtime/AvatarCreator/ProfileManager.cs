@@ -1,0 +1,19 @@
+using Prirarix.Runtime.FirebaseCore;
+using Prirarix.Runtime.UI;
+using Newtonsoft.Json;
+using Photon.Pun;
+using ReadyPlayerMe;
+using UnityEngine;
+using UnityEngine.UI;
+using Zenject;
+
+namespace Prirarix.Runtime.AvatarCreator
+{
+    /// <summary>
+    /// Empty class with no members.
+    /// </summary>
+    public class ProfileManager
+    {
+        
+    }
+}

@@ -1,0 +1,10 @@
+namespace Prirarix.Runtime.Installers
+{
+    /// <summary>
+    /// Empty class.
+    /// </summary>
+    public class AvatarCreatorSceneInstaller
+    {
+
+    }
+}

@@ -1,0 +1,13 @@
+namespace Prirarix.Runtime.Popups
+{
+  /// <summary>
+  /// Kinds of popup dialog.
+  /// </summary>
+  public enum PopupType
+  {
+    Info,
+    Warning,
+    Error,
+    Confirm
+  }
+}
