@@ -1,11 +1,7 @@
 using Prirarix.Runtime.Configs;
 using Prirarix.Runtime.FirebaseCore;
-using Prirarix.Runtime.Network.AvatarManagement;
-using ReadyPlayerMe;
 using UnityEngine;
 using Zenject;
-using Prirarix.Runtime.Player;
-using Photon.Pun;
 
 namespace Prirarix.Runtime.AvatarCreator
 {

@@ -1,8 +1,6 @@
 using Prirarix.Runtime.FirebaseCore;
 using Prirarix.Runtime.UI;
 using Newtonsoft.Json;
-using Photon.Pun;
-using ReadyPlayerMe;
 using UnityEngine;
 using UnityEngine.UI;
 using Zenject;

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using Agora.Rtc;
-using Syvezo.Runtime.Extensions;
+using Atils.Runtime.Extensions;
 using Prirarix.Runtime.FirebaseCore;
 using Prirarix.Runtime.Network.Management;
 using Prirarix.Runtime.Popups;

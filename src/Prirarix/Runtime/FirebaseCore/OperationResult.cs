@@ -9,14 +9,14 @@ namespace Prirarix.Runtime.FirebaseCore
         public bool IsSuccess { get; private set; }
         public string Message { get; private set; } = string.Empty;
 
-        public OperationResult(bool isSuccess)
+        public OperationResult(bool success)
         {
-            IsSuccess = isSuccess;
+            IsSuccess = success;
         }
         
-        public OperationResult(bool isSuccess, string message)
+        public OperationResult(bool success, string message)
         {
-            IsSuccess = isSuccess;
+            IsSuccess = success;
             Message = message;
         }
     }

@@ -8,7 +8,7 @@ namespace Prirarix.Runtime.Utils
     /// </summary>
     public static class MacOSHelper
     {
-        public static string FormatString(string str)
+        public static string FormatString(this string str)
         {
             if (str.IsNullOrEmptyOrWhiteSpace())
             {
