@@ -16,7 +16,7 @@ namespace Prirarix.Runtime.Utils.Extensions
     /// </summary>
     public static class FirebaseStorageExtensions
     {
-        private const string FIREBASE_URL = "https://firebasestorage.googleapis.com/v0/b/";
+        private static readonly string FIREBASE_URL = System.Environment.GetEnvironmentVariable("PRIRARIX_STORAGE_URL") ?? "https://firebasestorage.googleapis.com/v0/b/";
         private const string PREFIX_STRING = "/o?prefix=";
 
         /// <summary>
