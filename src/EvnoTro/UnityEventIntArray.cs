@@ -1,5 +1,4 @@
 using UnityEngine;
-using FMETP;
 using UnityEngine.UI;
 
 namespace EvnoTro

@@ -3,7 +3,6 @@ using Unity.Collections;
 using System.Threading;
 using System.Collections.Concurrent;
 using UnityEngine;
-using FMCoreTools;
 
 namespace EvnoTro.FMMedia
 {

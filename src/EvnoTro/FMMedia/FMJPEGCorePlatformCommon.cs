@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using UnityEngine;
-using FMCoreTools;
+using static EvnoTro.FMCoreTools;
 
 namespace EvnoTro.FMMedia
 {
@@ -144,7 +144,7 @@ namespace EvnoTro.FMMedia
                     ulong jpegSize = (ulong)fmjpeg_encoder_encode(tjHandle, yuvPtr, inputFrame.Width, inputFrame.Height, inputFrame.Quality, inputFrame.CompressionMode == FMMediaCompressionMode.OptimizeForSize, jpegBuffer);
                     if (jpegBuffer != IntPtr.Zero && jpegSize > 0)
                     {
-                        jpegBytes = FMCoreTools.FMCoreTools.ConvertToByteArray(jpegBuffer, (int)jpegSize);
+                        jpegBytes = FMCoreTools.ConvertToByteArray(jpegBuffer, (int)jpegSize);
                     }
                 }
                 catch

@@ -1,7 +1,6 @@
 using Unity.Collections;
 using System.Collections.Concurrent;
 using UnityEngine;
-using FMCoreTools;
 
 namespace EvnoTro.FMMedia
 {

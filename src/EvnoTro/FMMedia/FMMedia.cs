@@ -4,7 +4,6 @@ using Unity.Collections;
 using UnityEngine;
 using System.Collections.Concurrent;
 using System.Linq;
-using FMCoreTools;
 
 namespace EvnoTro.FMMedia
 {

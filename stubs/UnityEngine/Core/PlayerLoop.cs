@@ -98,8 +98,12 @@ namespace UnityEngine
                 }
             }
             _context.RunPending();
-            var doomed = _toDestroy.ToArray();
-            _toDestroy.Clear();
+            Object[] doomed;
+            lock (_toDestroy)
+            {
+                doomed = _toDestroy.ToArray();
+                _toDestroy.Clear();
+            }
             foreach (var o in doomed) o.DestroyNow();
             _behaviours.RemoveAll(b => b._destroyed);
         }
@@ -135,9 +139,15 @@ namespace UnityEngine
             if (!_pendingStart.Contains(mb)) _pendingStart.Add(mb);
         }
 
+        /// <summary>
+        /// Locked: finalizers (FMYUVEncoder's) destroy from their own thread.
+        /// </summary>
         internal static void QueueDestroy(Object o)
         {
-            if (!_toDestroy.Contains(o)) _toDestroy.Add(o);
+            lock (_toDestroy)
+            {
+                if (!_toDestroy.Contains(o)) _toDestroy.Add(o);
+            }
         }
     }
 
