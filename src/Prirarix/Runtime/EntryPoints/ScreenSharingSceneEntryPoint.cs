@@ -113,7 +113,7 @@ namespace Prirarix.Runtime.EntryPoints
 
         private void OpenScreenDisplayPanel()
         {
-            
+            _panelsManager.OpenPanel<ScreenDisplayPanel>();
         }
     }
 }

@@ -25,6 +25,7 @@ namespace Prirarix.Runtime.Installers
             // startup, not on first injection.
             Container.Bind<PopupPanel>().FromComponentInNewPrefab(_popupPanel).AsSingle().NonLazy();
             Container.Bind<ProgressIndicatorCanvas>().FromComponentInNewPrefab(_progressIndicatorCanvas).AsSingle().NonLazy();
+            Container.Bind<LogCanvas>().FromComponentInNewPrefab(_logCanvas).AsSingle().NonLazy();
 
             // BindInterfacesAndSelfTo also exposes Zenject interfaces such as IInitializable,
             // letting the container drive their lifecycle.

@@ -476,7 +476,7 @@ namespace Prirarix.Runtime.UI
 
         private void OnScreenSharingUnSelectedButtonClicked()
         {
-
+            _panelsManager.OpenPanel<ScreenDisplayPanel>();
         }
 
         private void OnFileSharingUnSelectedButtonClicked()
