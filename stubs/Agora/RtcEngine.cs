@@ -1,12 +1,15 @@
-// Stands in for the Agora RTC engine: a plain local stand-in of the screen-sharing service and
-// of the machine's screens and audio devices, which come from settings. Joining checks the token
-// and moves the connection state along over the next frames; callbacks are posted to the
+// Stands in for the Agora RTC engine: a plain local stand-in of the screen-sharing service and of
+// the machine's screens and audio devices (from settings). Callbacks are posted to the
 // synchronization context the engine was initialized on.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using AgoraIO.Media;
+using static Agora.Rtc.CONNECTION_CHANGED_REASON_TYPE;
+using static Agora.Rtc.CONNECTION_STATE_TYPE;
+using static Agora.Rtc.ScreenCaptureSourceType;
 
 namespace Agora.Rtc
 {
@@ -20,7 +23,7 @@ namespace Agora.Rtc
         private SynchronizationContext _context = new SynchronizationContext();
         private IRtcEngineEventHandler _handler;
         private string _appId;
-        private volatile CONNECTION_STATE_TYPE _state = CONNECTION_STATE_TYPE.CONNECTION_STATE_DISCONNECTED;
+        private volatile CONNECTION_STATE_TYPE _state = CONNECTION_STATE_DISCONNECTED;
         private RtcConnection _connection;
         private int _join;
 
@@ -60,33 +63,26 @@ namespace Agora.Rtc
 
         public IAudioDeviceManager GetAudioDeviceManager() => this;
 
-        public DeviceInfo[] EnumeratePlaybackDevices() => Setting("PRIRARIX_PLAYBACK_DEVICES", "Built-in Speakers,PrirarixAudio,Headphones")
-            .Select(x => new DeviceInfo { deviceName = x }).ToArray();
-
-        public DeviceInfo[] EnumerateRecordingDevices() => Setting("PRIRARIX_RECORDING_DEVICES", "Built-in Microphone,PrirarixAudio")
-            .Select(x => new DeviceInfo { deviceName = x }).ToArray();
+        public DeviceInfo[] EnumeratePlaybackDevices() => Devices("PRIRARIX_PLAYBACK_DEVICES", "Built-in Speakers,PrirarixAudio,Headphones");
+        public DeviceInfo[] EnumerateRecordingDevices() => Devices("PRIRARIX_RECORDING_DEVICES", "Built-in Microphone,PrirarixAudio");
 
         /// <summary>
         /// Screens (display ids from 1) come before windows (ids from 100).
         /// </summary>
         public ScreenCaptureSourceInfo[] GetScreenCaptureSources(SIZE thumbSize, SIZE iconSize, bool includeScreen)
         {
-            return Setting("PRIRARIX_SCREENS", "Screen 1,Screen 2")
-                .Select((x, i) => new ScreenCaptureSourceInfo { type = ScreenCaptureSourceType.ScreenCaptureSourceType_Screen, sourceId = (ulong)i + 1, sourceName = x })
-                .Where(x => includeScreen)
-                .Concat(Setting("PRIRARIX_WINDOWS", "Prirarix")
-                    .Select((x, i) => new ScreenCaptureSourceInfo { type = ScreenCaptureSourceType.ScreenCaptureSourceType_Window, sourceId = (ulong)i + 100, sourceName = x }))
-                .ToArray();
+            return Sources("PRIRARIX_SCREENS", "Screen 1,Screen 2", ScreenCaptureSourceType_Screen, 1).Where(x => includeScreen)
+                .Concat(Sources("PRIRARIX_WINDOWS", "Prirarix", ScreenCaptureSourceType_Window, 100)).ToArray();
         }
 
         public int StartScreenCaptureByDisplayId(uint displayId, Rectangle regionRect, ScreenCaptureParameters captureParams)
         {
-            return StartScreenCapture(ScreenCaptureSourceType.ScreenCaptureSourceType_Screen, displayId);
+            return StartScreenCapture(ScreenCaptureSourceType_Screen, displayId);
         }
 
         public int StartScreenCaptureByWindowId(ulong windowId, Rectangle regionRect, ScreenCaptureParameters captureParams)
         {
-            return StartScreenCapture(ScreenCaptureSourceType.ScreenCaptureSourceType_Window, windowId);
+            return StartScreenCapture(ScreenCaptureSourceType_Window, windowId);
         }
 
         /// <summary>
@@ -120,9 +116,8 @@ namespace Agora.Rtc
         public CONNECTION_STATE_TYPE GetConnectionState() => _state;
 
         /// <summary>
-        /// A token that does not fit (PRIRARIX_AGORA_CERTIFICATE is the certificate the service
-        /// holds for the app; empty skips the signature check) fails the connection a frame later,
-        /// as the service's answer does.
+        /// A token that does not fit fails the connection a frame later. PRIRARIX_AGORA_CERTIFICATE
+        /// is the certificate the service holds for the app; empty skips the signature check.
         /// </summary>
         public int JoinChannel(string token, string channelId, uint uid, ChannelMediaOptions options)
         {
@@ -130,39 +125,37 @@ namespace Agora.Rtc
                 return -7;
             if (channelId == null || !Regex.IsMatch(channelId, @"^[A-Za-z0-9 !#$%&()+\-:;<=.>?@\[\]^_{}|~,]{1,64}$"))
                 return -102;
-            if (_state != CONNECTION_STATE_TYPE.CONNECTION_STATE_DISCONNECTED && _state != CONNECTION_STATE_TYPE.CONNECTION_STATE_FAILED)
+            if (_state != CONNECTION_STATE_DISCONNECTED && _state != CONNECTION_STATE_FAILED)
                 return -17;
-            if (options == null)
-                return -2;
 
             bool isValid = RtcTokenBuilder2.IsValid(token, _appId, channelId, uid, Environment.GetEnvironmentVariable("PRIRARIX_AGORA_CERTIFICATE"));
             RtcConnection connection = new RtcConnection { channelId = channelId, localUid = uid != 0 ? uid : (uint)new Random().Next(1, int.MaxValue) };
             int join = ++_join, start = Environment.TickCount;
             _connection = connection;
-            SetState(CONNECTION_STATE_TYPE.CONNECTION_STATE_CONNECTING, CONNECTION_CHANGED_REASON_TYPE.CONNECTION_CHANGED_CONNECTING);
-            Post(() =>
+            SetState(CONNECTION_STATE_CONNECTING, CONNECTION_CHANGED_CONNECTING);
+            _context.Post(_ =>
             {
                 if (join != _join)
                     return;
                 if (!isValid)
                 {
-                    SetState(CONNECTION_STATE_TYPE.CONNECTION_STATE_FAILED, CONNECTION_CHANGED_REASON_TYPE.CONNECTION_CHANGED_INVALID_TOKEN);
+                    SetState(CONNECTION_STATE_FAILED, CONNECTION_CHANGED_INVALID_TOKEN);
                     return;
                 }
-                SetState(CONNECTION_STATE_TYPE.CONNECTION_STATE_CONNECTED, CONNECTION_CHANGED_REASON_TYPE.CONNECTION_CHANGED_JOIN_SUCCESS);
+                SetState(CONNECTION_STATE_CONNECTED, CONNECTION_CHANGED_JOIN_SUCCESS);
                 int elapsed = Environment.TickCount - start;
                 Raise(x => x.OnJoinChannelSuccess(connection, elapsed));
-            });
+            }, null);
             return 0;
         }
 
         public int LeaveChannel()
         {
-            if (_state == CONNECTION_STATE_TYPE.CONNECTION_STATE_DISCONNECTED)
+            if (_state == CONNECTION_STATE_DISCONNECTED)
                 return 0;
             _join++;
             RtcConnection connection = _connection;
-            SetState(CONNECTION_STATE_TYPE.CONNECTION_STATE_DISCONNECTED, CONNECTION_CHANGED_REASON_TYPE.CONNECTION_CHANGED_LEAVE_CHANNEL);
+            SetState(CONNECTION_STATE_DISCONNECTED, CONNECTION_CHANGED_LEAVE_CHANNEL);
             Raise(x => x.OnLeaveChannel(connection, new RtcStats()));
             return 0;
         }
@@ -172,7 +165,7 @@ namespace Agora.Rtc
             _handler = null;
             _appId = null;
             _join++;
-            _state = CONNECTION_STATE_TYPE.CONNECTION_STATE_DISCONNECTED;
+            _state = CONNECTION_STATE_DISCONNECTED;
             Captured = null;
         }
 
@@ -183,22 +176,12 @@ namespace Agora.Rtc
             Raise(x => x.OnConnectionStateChanged(connection, state, reason));
         }
 
-        private void Post(Action action)
-        {
-            _context.Post(_ => action(), null);
-        }
-
         /// <summary>
-        /// Calls the handler set when the callback runs, so none reach a removed handler.
+        /// Calls the handler set when the callback runs.
         /// </summary>
         private void Raise(Action<IRtcEngineEventHandler> callback)
         {
-            Post(() =>
-            {
-                IRtcEngineEventHandler handler = _handler;
-                if (handler != null)
-                    callback(handler);
-            });
+            _context.Post(_ => { if (_handler != null) callback(_handler); }, null);
         }
 
         /// <summary>
@@ -207,6 +190,16 @@ namespace Agora.Rtc
         private static string[] Setting(string name, string defaultValue)
         {
             return (Environment.GetEnvironmentVariable(name) ?? defaultValue).Split(',').Select(x => x.Trim()).Where(x => x != "").ToArray();
+        }
+
+        private static DeviceInfo[] Devices(string setting, string defaultValue)
+        {
+            return Setting(setting, defaultValue).Select(x => new DeviceInfo { deviceName = x }).ToArray();
+        }
+
+        private static IEnumerable<ScreenCaptureSourceInfo> Sources(string setting, string defaultValue, ScreenCaptureSourceType type, int firstId)
+        {
+            return Setting(setting, defaultValue).Select((x, i) => new ScreenCaptureSourceInfo { type = type, sourceId = (ulong)(firstId + i), sourceName = x });
         }
     }
 }

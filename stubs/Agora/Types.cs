@@ -40,8 +40,7 @@ namespace Agora.Rtc
 
     public class VideoDimensions
     {
-        public int width;
-        public int height;
+        public int width, height;
 
         public VideoDimensions(int width, int height)
         {
@@ -52,8 +51,7 @@ namespace Agora.Rtc
 
     public class SIZE
     {
-        public int width;
-        public int height;
+        public int width, height;
 
         public SIZE(int width, int height)
         {
@@ -78,13 +76,6 @@ namespace Agora.Rtc
         public bool enableHighLight;
     }
 
-    /// <summary>
-    /// A capture region; null captures the whole source.
-    /// </summary>
-    public class Rectangle
-    {
-    }
-
     public class ScreenCaptureSourceInfo
     {
         public ScreenCaptureSourceType type;
@@ -103,13 +94,9 @@ namespace Agora.Rtc
         public uint localUid;
     }
 
-    public class RtcStats
-    {
-    }
-
-    public class ClientRoleOptions
-    {
-    }
+    public class RtcStats { }
+    public class ClientRoleOptions { }
+    public class Rectangle { }
 
     public class Optional<T>
     {

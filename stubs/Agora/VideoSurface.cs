@@ -17,7 +17,7 @@ namespace Agora.Rtc
         private int _frame;
 
         /// <summary>
-        /// Only the local screen capture is ever shown here, so there is nothing to keep.
+        /// Only the local screen capture is ever shown here.
         /// </summary>
         public void SetForUser(uint uid, string channelId, VIDEO_SOURCE_TYPE sourceType)
         {

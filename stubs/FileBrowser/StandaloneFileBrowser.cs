@@ -27,9 +27,6 @@ namespace SFB
     {
         private static readonly IStandaloneFileBrowser _platformWrapper = new StandaloneFileBrowserLinux();
 
-        /// <summary>
-        /// An empty extension applies no filter.
-        /// </summary>
         public static void OpenFilePanelAsync(string title, string directory, string extension, bool multiselect, Action<string[]> cb)
         {
             ExtensionFilter[] extensions = string.IsNullOrEmpty(extension) ? null : new[] { new ExtensionFilter("", extension) };
@@ -38,10 +35,9 @@ namespace SFB
     }
 
     /// <summary>
-    /// Runs `zenity --file-selection` (PRIRARIX_ZENITY names another program taking the same
-    /// arguments); its output is the chosen paths, separated by "|" or line breaks, and nothing
-    /// when cancelled. The async calls run it off the main thread and call back on the caller's
-    /// synchronization context.
+    /// Runs `zenity --file-selection` or the PRIRARIX_ZENITY program, which prints the chosen
+    /// paths separated by "|" or line breaks, nothing when cancelled. The async calls run it off
+    /// the main thread and call back on the caller's synchronization context.
     /// </summary>
     public class StandaloneFileBrowserLinux : IStandaloneFileBrowser
     {
@@ -77,14 +73,11 @@ namespace SFB
 
         private static void Later<T>(Func<T> dialog, Action<T> cb)
         {
-            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext context = SynchronizationContext.Current ?? new SynchronizationContext();
             Task.Run(() =>
             {
                 T result = dialog();
-                if (context != null)
-                    context.Post(_ => cb(result), null);
-                else
-                    cb(result);
+                context.Post(_ => cb(result), null);
             });
         }
 
@@ -107,13 +100,8 @@ namespace SFB
 
             try
             {
-                ProcessStartInfo startInfo = new ProcessStartInfo(Environment.GetEnvironmentVariable("PRIRARIX_ZENITY") ?? "zenity",
-                    string.Join(" ", args.Select(x => "'" + x.Replace("'", @"'\''") + "'")))
-                {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true
-                };
-                using (Process process = Process.Start(startInfo))
+                using (Process process = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("PRIRARIX_ZENITY") ?? "zenity",
+                    string.Join(" ", args.Select(x => "'" + x.Replace("'", @"'\''") + "'"))) { UseShellExecute = false, RedirectStandardOutput = true }))
                 {
                     string output = process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
