@@ -292,8 +292,8 @@ namespace Prirarix.Runtime.FMETP
             // Both sides are multiplied by the square root of the pixel ratio. This keeps the
             // aspect ratio and puts the area at or just under maxPixels.
             float scale = Mathf.Sqrt(maxPixels / (float)numPixels);
-            int newWidth = Mathf.RoundToInt(width * scale);
-            int newHeight = Mathf.RoundToInt(height * scale);
+            int newWidth = Mathf.FloorToInt(width * scale);
+            int newHeight = Mathf.FloorToInt(height * scale);
 
             //Round down to nearest multiple of four for blit compute shader
             //https://docs.unity3d.com/Manual/class-ComputeShader.html
