@@ -36,9 +36,9 @@ namespace EvnoTro.FMNetwork
             // lastMS was taken.
             if (currentMS < 0 && lastMS > 0)
             {
-                // Ticks after int.MinValue plus ticks left before int.MaxValue, e.g. lastMS =
-                // MaxValue-10, currentMS = MinValue+5 gives 5 + 10 = 15.
-                return Mathf.Abs(currentMS - int.MinValue) + (int.MaxValue - lastMS);
+                // Ticks after int.MinValue, plus ticks left before int.MaxValue, plus the step
+                // across the wrap, e.g. lastMS = MaxValue-10, currentMS = MinValue+5 gives 5 + 10 + 1 = 16.
+                return Mathf.Abs(currentMS - int.MinValue) + (int.MaxValue - lastMS) + 1;
             }
             // Without a wrap, plain subtraction is the elapsed time.
             return currentMS - lastMS;

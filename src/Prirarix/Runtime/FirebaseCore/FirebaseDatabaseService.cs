@@ -231,10 +231,9 @@ namespace Prirarix.Runtime.FirebaseCore
 
             try
             {
-                // Uploads only when the stored value is already 0, so it never overwrites a
-                // non-zero id.
+                // Uploads only when a stale non-zero id is stored.
                 if (UserDataChangeTracker.TryGetUserData(out UserData userData) && 
-                    userData.AgoraStreamerUserId == 0)
+                    userData.AgoraStreamerUserId != 0)
                 {
                     await _firebaseFirestoreService.UploadUserData("agoraStreamerUserId", 0);
                 }

@@ -291,6 +291,7 @@ namespace Prirarix.Runtime.UI
         private void UpdateScreens()
         {
             _screens = _agoraManager.GetScreens();
+            int selectedScreen = _screensDropdown.value;
             _screensDropdown.ClearOptions();
 
             foreach (ScreenCaptureSourceInfo screen in _screens)
@@ -319,7 +320,7 @@ namespace Prirarix.Runtime.UI
             
             // Keeps the current index without firing onValueChanged. Capture starts only through
             // LoadScreensDropdownConfiguration or a user change.
-            _screensDropdown.SetValueWithoutNotify(_screensDropdown.value);
+            _screensDropdown.SetValueWithoutNotify(selectedScreen);
         }
 
         private void UpdateInputAudioDevices()
