@@ -290,7 +290,7 @@ namespace Prirarix.Host
             }
             if (t.GetComponent<RawImage>() is RawImage image)
             {
-                return $"{path}: " + (image.texture == null ? "no picture" : $"picture {image.texture.width}x{image.texture.height}");
+                return $"{path}: " + (image.texture == null ? "no picture" : $"picture {image.texture.width}x{image.texture.height} {image.texture.name}".TrimEnd());
             }
             if (t.GetComponent<TMP_Text>() is TMP_Text label && !string.IsNullOrEmpty(label.text))
             {

@@ -6,6 +6,8 @@ using System.Collections.Concurrent;
 using System.Threading;
 using UnityEngine;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Prirarix.Tests")]
+
 namespace Prirarix.Host
 {
     public static class Program

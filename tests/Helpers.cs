@@ -14,6 +14,7 @@ using Newtonsoft.Json.Linq;
 using Prirarix.Runtime.Configs;
 using Prirarix.Runtime.FirebaseCore;
 using UnityEngine;
+using Prirarix.Host;
 using Xunit;
 using Zenject;
 
@@ -45,29 +46,6 @@ namespace Prirarix.Tests
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
             return port;
-        }
-
-        /// <summary>Sets serialized or injected fields by name, as the engine and Zenject do.</summary>
-        public static T Set<T>(T target, params object[] namesAndValues)
-        {
-            for (int i = 0; i < namesAndValues.Length; i += 2)
-            {
-                FieldInfo f = null;
-                for (Type t = target.GetType(); f == null && t != null; t = t.BaseType)
-                    f = t.GetField((string)namesAndValues[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                (f ?? throw new MissingFieldException((string)namesAndValues[i])).SetValue(target, namesAndValues[i + 1]);
-            }
-            return target;
-        }
-
-        public static T Get<T>(object target, string name)
-        {
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
-                if (f != null) return (T)f.GetValue(target);
-            }
-            throw new MissingFieldException(name);
         }
 
         public static bool Poll(Func<bool> condition, int seconds = 60)
@@ -118,7 +96,6 @@ namespace Prirarix.Tests
         }
 
         public static string UserDoc(string uid) => $"firestore/Release/UserFiles/Users/{uid}.json";
-        public static string Room(string room) => $"Release.rooms.{room}";
 
         public static string Hash(string uid, string password) => BitConverter.ToString(System.Security.Cryptography.SHA256.Create()
             .ComputeHash(Encoding.UTF8.GetBytes(uid + ":" + password))).Replace("-", "").ToLowerInvariant();
@@ -343,8 +320,8 @@ namespace Prirarix.Tests
             while (DateTime.UtcNow < end) PlayerLoop.RunFrame();
         }
 
-        public static AvatarCollectionConfig Avatars(params string[] keys) => ScriptableObject.CreateInstance<AvatarCollectionConfig>(c => H.Set(c, "_avatarConfigs",
-            keys.Select(k => ScriptableObject.CreateInstance<AvatarConfig>(a => H.Set(a, "_key", k))).ToArray()));
+        public static AvatarCollectionConfig Avatars(params string[] keys) => ScriptableObject.CreateInstance<AvatarCollectionConfig>(c => Builder.Set(c, "_avatarConfigs",
+            keys.Select(k => ScriptableObject.CreateInstance<AvatarConfig>(a => Builder.Set(a, "_key", k))).ToArray()));
 
         private static DiContainer _services;
         public const string Email = "tester@example.com", Password = "password1";

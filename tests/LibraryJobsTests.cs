@@ -19,6 +19,7 @@ using Prirarix.Runtime.Network.Management;
 using Prirarix.Runtime.Utils;
 using UnityEngine;
 using UnityEngine.UI;
+using Prirarix.Host;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -89,7 +90,7 @@ namespace Prirarix.Tests
             go.SetActive(false);
             var connection = new GameObject("Connection");
             connection.SetActive(false);
-            var agora = H.Set(go.AddComponent<AgoraManager>(), "_agoraAppConfig", ScriptableObject.CreateInstance<AgoraAppConfig>(c => H.Set(c, "_appId", "app-id")),
+            var agora = Builder.Set(go.AddComponent<AgoraManager>(), "_agoraAppConfig", ScriptableObject.CreateInstance<AgoraAppConfig>(c => Builder.Set(c, "_appId", "app-id")),
                 "_firebaseDatabaseService", new FirebaseDatabaseService(), "_firebaseFirestoreService", Env.Get<FirebaseFirestoreService>(),
                 "_multiplayerConnection", connection.AddComponent<MultiplayerConnection>());
             try
@@ -110,9 +111,12 @@ namespace Prirarix.Tests
                 Env.Until(() => agora.ConnectionState == CONNECTION_STATE_TYPE.CONNECTION_STATE_CONNECTED);
                 agora.MuteAllRemoteVideoStreams(true);
                 agora.MuteAllRemoteAudioStreams(true);
-                agora.MuteRemoteVideoStream(5, false);
-                agora.MuteRemoteAudioStream(5, false);
+                agora.MuteRemoteVideoStream(5, true);
+                agora.MuteRemoteAudioStream(6, true);
+                agora.MuteRemoteAudioStream(6, false);
                 agora.MuteRemoteVideoStream(0, true);
+                var engine = (RtcEngine)typeof(AgoraManager).GetField("_agoraEngine", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(agora);
+                Assert.True(engine.MutedRemoteStreams.SetEquals(new[] { "video", "audio", "video 5" }), string.Join(",", engine.MutedRemoteStreams));
                 Assert.True(agora.IsConnectedOrConnecting);
                 agora.Disconnect();
                 Assert.False(agora.IsConnectedOrConnecting);
@@ -140,7 +144,7 @@ namespace Prirarix.Tests
             ((RectTransform)icon.transform).sizeDelta = new Vector2(64, 32);
             icon.GetComponent<RawImage>().enabled = false;
             selected.SetActive(false);
-            var button = H.Set(go.GetComponent<AssetButton>(), "icon", icon.GetComponent<RawImage>(), "selected", selected, "button", go.GetComponent<Button>(),
+            var button = Builder.Set(go.GetComponent<AssetButton>(), "icon", icon.GetComponent<RawImage>(), "selected", selected, "button", go.GetComponent<Button>(),
                 "mask", Ui("Mask", typeof(Mask), typeof(UnityEngine.UI.Image)), "loading", loading);
             try
             {

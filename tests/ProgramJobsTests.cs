@@ -307,10 +307,10 @@ namespace Prirarix.Tests
                 app.Start().Until("Controls/ScreensDropdown: Left | [Right]");
                 app.Guest();
                 app.Send("click Controls/ScreenButton");
-                app.Until("Screen/Picture: picture 1920x1080");
+                app.Until("Screen/Picture: picture 1920x1080 Right");
                 app.Send("choose Controls/ScreensDropdown Left");
                 Assert.True(H.Poll(() => (string)H.Read(app.Data, "playerprefs.json")["sharingScreenDeviceName"] == "Left"), "choice not saved");
-                app.Until("Controls/ScreensDropdown: [Left] | Right", "Screen/Picture: picture 1920x1080");
+                app.Until("Controls/ScreensDropdown: [Left] | Right", "Screen/Picture: picture 1920x1080 Left");
             }
             using (var app = new App("PRIRARIX_SCREEN_CAPTURE=0"))
             {

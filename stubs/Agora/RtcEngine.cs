@@ -11,6 +11,8 @@ using static Agora.Rtc.CONNECTION_CHANGED_REASON_TYPE;
 using static Agora.Rtc.CONNECTION_STATE_TYPE;
 using static Agora.Rtc.ScreenCaptureSourceType;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Prirarix.Tests")]
+
 namespace Agora.Rtc
 {
     public sealed class RtcEngine : IRtcEngine, IAudioDeviceManager
@@ -54,10 +56,23 @@ namespace Agora.Rtc
         public int DisableVideo() => 0;
         public int EnableAudio() => 0;
         public int DisableAudio() => 0;
-        public int MuteAllRemoteVideoStreams(bool mute) => 0;
-        public int MuteAllRemoteAudioStreams(bool mute) => 0;
-        public int MuteRemoteVideoStream(uint uid, bool mute) => 0;
-        public int MuteRemoteAudioStream(uint uid, bool mute) => 0;
+        public int MuteAllRemoteVideoStreams(bool mute) => Mute("video", mute);
+        public int MuteAllRemoteAudioStreams(bool mute) => Mute("audio", mute);
+        public int MuteRemoteVideoStream(uint uid, bool mute) => Mute("video " + uid, mute);
+        public int MuteRemoteAudioStream(uint uid, bool mute) => Mute("audio " + uid, mute);
+
+        /// <summary>
+        /// The remote streams this client no longer receives: "video", "audio" (all of a kind) or
+        /// "video UID", "audio UID".
+        /// </summary>
+        internal readonly HashSet<string> MutedRemoteStreams = new HashSet<string>();
+
+        private int Mute(string stream, bool mute)
+        {
+            if (mute) MutedRemoteStreams.Add(stream);
+            else MutedRemoteStreams.Remove(stream);
+            return 0;
+        }
         public int MuteLocalVideoStream(bool mute) => 0;
         public int MuteLocalAudioStream(bool mute) => 0;
 

@@ -33,7 +33,7 @@ namespace Agora.Rtc
             if (source != _source || _texture.width != size.width || _texture.height != size.height)
             {
                 _source = source;
-                _texture = new Texture2D(size.width, size.height, TextureFormat.BGRA32, false);
+                _texture = new Texture2D(size.width, size.height, TextureFormat.BGRA32, false) { name = source.sourceName };
                 _pixels = new byte[size.width * size.height * 4];
                 Paint(0, size.width, false);
                 _bar = -1;

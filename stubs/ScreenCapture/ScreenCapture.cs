@@ -51,7 +51,7 @@ namespace EvnoTro.FMDesktop
 
         public static Monitor[] GetMonitors()
         {
-            string[] names = (Environment.GetEnvironmentVariable("PRIRARIX_SCREENS") ?? "Screen 1,Screen 2").Split(',');
+            string[] names = (Environment.GetEnvironmentVariable("PRIRARIX_SCREENS") ?? "Screen 1,Screen 2").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             string[] size = (Environment.GetEnvironmentVariable("PRIRARIX_SCREEN_SIZE") ?? "1920x1080").Split('x');
             Monitor[] monitors = new Monitor[names.Length];
             for (int i = 0; i < monitors.Length; i++)
