@@ -104,11 +104,6 @@ namespace Zenject
         }
 
         /// <summary>
-        /// Sets the [Inject] fields of an existing object, then runs its [Inject] methods.
-        /// </summary>
-        public void Inject(object target) => Install(new[] { target }, false);
-
-        /// <summary>
         /// Injects the given objects and, if asked, makes the NonLazy bindings; then runs the queued
         /// [Inject] methods and activates the queued prefab clones.
         /// </summary>

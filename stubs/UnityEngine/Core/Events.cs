@@ -19,7 +19,6 @@ namespace UnityEngine.Events
 
         protected void Add(Delegate call) => Listeners.Add(call);
         protected void Remove(Delegate call) => Listeners.Remove(call);
-        public void RemoveAllListeners() => Listeners.Clear();
         protected Delegate[] Calls => Listeners.ToArray();
         private List<Delegate> Listeners => _listeners ??= new List<Delegate>();
     }

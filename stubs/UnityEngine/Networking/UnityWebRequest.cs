@@ -13,11 +13,9 @@ namespace UnityEngine.Networking
     {
         public enum Result
         {
-            InProgress,
             Success,
             ConnectionError,
-            ProtocolError,
-            DataProcessingError
+            ProtocolError
         }
 
         private readonly Dictionary<string, string> _headers = new Dictionary<string, string>();
