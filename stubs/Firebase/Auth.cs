@@ -117,10 +117,16 @@ namespace Firebase.Auth
         public bool IsAnonymous => Email == "";
 
         /// <summary>
-        /// Always asks the backend, so it fails once the account is gone.
+        /// Always asks the backend, so it fails once the account is gone. Like the service's round
+        /// trip, it is never done when its caller awaits it: called on the main thread, it first
+        /// yields to the engine's context, so it completes in a later frame.
         /// </summary>
-        public Task<string> TokenAsync(bool forceRefresh) => Task.Run(() =>
-            FirebaseAuth.Accounts(accounts => (string)accounts[UserId]?["token"]) ?? throw new Exception("This account no longer exists"));
+        public async Task<string> TokenAsync(bool forceRefresh)
+        {
+            await Task.Yield();
+            return await Task.Run(() =>
+                FirebaseAuth.Accounts(accounts => (string)accounts[UserId]?["token"]) ?? throw new Exception("This account no longer exists"));
+        }
 
         /// <summary>
         /// Gives this account an email and password, keeping its user id.
