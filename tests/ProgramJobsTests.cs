@@ -656,6 +656,8 @@ namespace Prirarix.Tests
                 app.Send("click Controls/ConnectButton");
                 app.Until("Popups/Info/Text: The version of this application does not match the version of your VR app.");
                 app.Send("click Popups/Info/OKButton");
+                app.EditUser(u => u["roomName"] = "");
+                app.Until("[Waiting for room] Controls/WaitingButton");
 
                 app.SetRoom("Bad*Name");
                 app.Until("[Connect] Controls/ConnectButton");
