@@ -262,7 +262,8 @@ namespace Prirarix.Tests
                 {
                     app.Connect();
                     entry = $"Release.rooms.R.players.{app.Uid}_PC";
-                    Assert.NotNull(app.Db(entry));
+                    // The program rewrites its entry once Agora gives it an id; removed before that, it would come back.
+                    Assert.True(H.Poll(() => (long?)app.Db(entry + "._agoraId") > 0), "no agora id in the presence entry");
                     var clock = Stopwatch.StartNew();
                     if (cause == "button") app.Send("click Controls/DisconnectButton");
                     if (cause == "room name") app.EditUser(u => u["roomName"] = "Elsewhere");
