@@ -317,6 +317,12 @@ namespace Prirarix.Tests
             {
                 app.Start().Until("Popups/Error/Text: Failed to capture the screen.");
             }
+            // Agora lists a window but no screen: nothing is captured or saved.
+            using (var app = new App("PRIRARIX_SCREENS="))
+            {
+                app.Start().WaitOutput("Screen id (0) is invalid");
+                Assert.Null(H.Read(app.Data, "playerprefs.json")?["sharingScreenDeviceName"]);
+            }
         }
 
         [Fact]
@@ -444,7 +450,8 @@ namespace Prirarix.Tests
         {
             using (var app = new App("PRIRARIX_SCREEN_SIZE=2160x1440"))
             {
-                app.Start().WaitOutput("FMWebSocket: joined room Room");
+                app.Start().Connect();
+                app.WaitOutput("FMWebSocket: joined room Room");
                 byte[] frame = Frame(Receive(app, "Room"));
                 Assert.Equal(new byte[] { 0xFF, 0xD8 }, frame.Take(2));
                 Assert.Equal(new[] { 1760, 1172 }, JpegSize(frame));
@@ -454,6 +461,7 @@ namespace Prirarix.Tests
                 app.WaitOutput("Restarting web app server", mark);
                 app.WaitOutput("FMWebSocket: joined room Room", app.WaitOutput("fmwebsocket started on", mark));
                 Assert.Equal(new[] { 1760, 1172 }, JpegSize(Frame(Receive(app, "Room"))));
+                Assert.True(H.Poll(() => (string)app.Doc(H.UserDoc(app.Uid))["sharingScreenIp"] == "127.0.0.1"), "address not published again");
 
                 var server = Regex.Match(Run("nsenter", $"-t {app.Pid} -n ss -ltnp"), $@":{app.WsPort}\s.*""node"",pid=(\d+)");
                 Assert.True(server.Success, "no server listening");
@@ -476,9 +484,14 @@ namespace Prirarix.Tests
                 app.Start().Connect("Team");
                 app.Send("click Controls/FilesButton");
                 app.Until("open panel: Files", "[Files] Controls/FilesSelectedButton");
-                app.Send("click Files/UploadButton");
-                app.Until($"Popups/Info/Text: Files uploaded: {a}, {b}");
                 string cloud = Path.Combine(app.Fire, "storage/your-project-id.appspot.com/Release/SharedFiles/Team");
+                // A failed upload is left out of the list.
+                Directory.CreateDirectory(Path.Combine(cloud, "data.bin"));
+                app.Send("click Files/UploadButton");
+                app.Until($"Popups/Info/Text: Files uploaded: {a}\n", "busy indicator: hidden");
+                Directory.Delete(Path.Combine(cloud, "data.bin"));
+                app.Send("click Popups/Info/OKButton", "click Files/UploadButton");
+                app.Until($"Popups/Info/Text: Files uploaded: {a}, {b}");
                 Assert.Equal("hello room", File.ReadAllText(Path.Combine(cloud, "notes.txt")));
                 Assert.Equal(File.ReadAllBytes(b), File.ReadAllBytes(Path.Combine(cloud, "data.bin")));
                 JObject meta = app.Doc("firestore/Release/SharedFiles/RoomMetadata/Team/FileMetadata/notes.txt.json");
@@ -638,7 +651,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void MultiplayerConnection_RefusesAMissingRoom_AnotherVersion_AndAnAgoraRefusal()
+        public void MultiplayerConnection_RefusesAMissingRoom_AnotherVersion_AnAgoraRefusal_AndAFailedPresenceWrite()
         {
             using (var app = new App())
             {
@@ -666,6 +679,16 @@ namespace Prirarix.Tests
                 string s = app.Until("Popups/Info/Text: Cannot connect because InvalidChannelName", "[Connect] Controls/ConnectButton");
                 Assert.Contains("Connection: disconnected", s);
                 Assert.Null(app.Db("Release.rooms.Old.players"));
+
+                // Agora joins, then the presence entry cannot be written: the Agora channel is left.
+                app.Send("click Popups/Info/OKButton");
+                app.SetRoom("Lab");
+                app.Until("[Connect] Controls/ConnectButton");
+                Directory.Delete(Path.Combine(app.Fire, "tmp"), true);
+                File.WriteAllText(Path.Combine(app.Fire, "tmp"), "");
+                int mark = app.Output.Length;
+                app.Send("click Controls/ConnectButton");
+                app.WaitOutput("state CONNECTION_STATE_DISCONNECTED, reason CONNECTION_CHANGED_LEAVE_CHANNEL", app.WaitOutput("Cannot connect to Database", mark));
             }
         }
     }

@@ -7,10 +7,9 @@ const parent = process.ppid;
 const rooms = new Map();
 let nextId = 1;
 
-// A closed output pipe means the starter let go of this server. A pipe shows that only to a write,
-// so a blank line (which the starter skips) is written every half second.
+// A closed output pipe means the starter let go of this server.
 process.stdout.on('error', () => process.exit(0));
-setInterval(() => { if (process.ppid !== parent) process.exit(0); process.stdout.write('\n'); }, 500);
+setInterval(() => { if (process.ppid !== parent) process.exit(0); }, 500);
 
 const wss = new WebSocketServer({ host: '127.0.0.1', port });
 wss.on('listening', () => console.log(`fmwebsocket started on 127.0.0.1:${port}`));

@@ -499,6 +499,8 @@ namespace Prirarix.Runtime.Agora
             await Task.Delay(1000);
             lock (_engineLock)
             {
+                // Sharing may have been stopped during the delay.
+                if (!CanShareAudio) return;
                 _agoraEngine.MuteLocalAudioStream(false);
                 OnShareAudioStateChangeCalledEvent?.Invoke(CanShareAudio);
             }

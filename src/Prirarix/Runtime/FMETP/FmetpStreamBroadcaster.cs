@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using Agora.Rtc;
 using Atils.Runtime.Extensions;
@@ -35,6 +36,7 @@ namespace Prirarix.Runtime.FMETP
 
         private Process _websocketServerProcess;
         private bool _isRestartingServer;
+        private SynchronizationContext _mainThreadContext;
 
         [Inject]
         private FirebaseFirestoreService _firebaseFirestoreService;
@@ -91,6 +93,7 @@ namespace Prirarix.Runtime.FMETP
 
         private void Start()
         {
+            _mainThreadContext = SynchronizationContext.Current;
             // The server process is launched before the websocket manager joins, because the
             // manager connects to it at the local address.
             StartServer();
@@ -159,8 +162,9 @@ namespace Prirarix.Runtime.FMETP
                 Debug.Log("Close web app server");
 
                 // The handler is detached before Close so that output arriving late cannot start
-                // another restart on a disposed process.
+                // another restart on a disposed process. Close alone leaves the server running.
                 _websocketServerProcess.OutputDataReceived -= WebsocketServerProcessOutputHandler;
+                if (!_websocketServerProcess.HasExited) _websocketServerProcess.Kill();
                 _websocketServerProcess.Close();
                 _websocketServerProcess.Dispose();
                 _websocketServerProcess = null;
@@ -192,8 +196,8 @@ namespace Prirarix.Runtime.FMETP
             if (isConnected)
             {
                 var localIp = NetworkUtils.GetLocalIPAddress();
-                // The address is only published on connect. Disconnecting does not clear it here.
-                // It is cleared only by StopServer or on the first user data load.
+                // The address is published on connect and after a server restart. Disconnecting does
+                // not clear it here. It is cleared only by StopServer or on the first user data load.
                 _firebaseFirestoreService.UploadUserData<string>(
                     "sharingScreenIp", localIp).Except();
             }
@@ -244,9 +248,9 @@ namespace Prirarix.Runtime.FMETP
             //https://stackoverflow.com/a/2234024/3633603
             if (output.Contains("Error", System.StringComparison.InvariantCultureIgnoreCase))
             {
-                // This runs on the process output thread, not on Unity's main thread. Any line
-                // containing "Error" in any letter case starts a restart.
-                RestartServer().Except();
+                // This runs on the process output thread, so the restart is posted to Unity's main
+                // thread. Any line containing "Error" in any letter case starts a restart.
+                _mainThreadContext.Post(_ => RestartServer().Except(), null);
             }
         }
 
@@ -259,17 +263,23 @@ namespace Prirarix.Runtime.FMETP
             Debug.Log("Restarting web app server");
 
             _isRestartingServer = true;
-            // StopServer also clears the published sharingScreenIp. Peers see no address while the
-            // restart is in progress.
-            StopServer();
+            try
+            {
+                // StopServer also clears the published sharingScreenIp. Peers see no address while the
+                // restart is in progress, and it is published again when connected.
+                StopServer();
 
-            //Wait 1 sec
-            await Task.Delay(1000);
-            // If the executable has gone missing, StartServer shows an error popup and the flag is
-            // still reset.
-            StartServer();
-
-            _isRestartingServer = false;
+                //Wait 1 sec
+                await Task.Delay(1000);
+                // If the executable has gone missing, StartServer shows an error popup and the flag is
+                // still reset.
+                StartServer();
+                OnMultiplayerConnectionStateChanged(_multiplayerConnection.IsConnected);
+            }
+            finally
+            {
+                _isRestartingServer = false;
+            }
         }
 
         // https://docs.unity3d.com/ScriptReference/RenderTexture-width.html

@@ -179,13 +179,14 @@ namespace Prirarix.Runtime.FileSharing
         {
             string filesListString = string.Empty;
             
-            // Uploads run one at a time. Paths that no longer exist are skipped without notice and
-            // left out of the popup list.
+            // Uploads run one at a time. Paths that no longer exist and failed uploads are skipped
+            // without notice and left out of the popup list.
             foreach (string localFilePath in paths)
             {
                 if (File.Exists(localFilePath))
                 {
-                    await _firebaseStorageService.UploadFileToCloudStorage(roomName, localFilePath);
+                    if (!(await _firebaseStorageService.UploadFileToCloudStorage(roomName, localFilePath)).IsSuccess)
+                        continue;
                     
                     if (!string.IsNullOrEmpty(filesListString))
                     {

@@ -84,6 +84,11 @@ namespace Prirarix.Runtime.FirebaseCore
                         await Room.UserReference.Child(UserPresenceData.LastLocalHeartbeatName).SetValueAsync(currentTime);
                     }
                 }
+                catch (Exception e)
+                {
+                    // A failed write is logged, and the next minute's write is still made.
+                    Debug.LogException(e);
+                }
                 finally
                 {
                     RoomAsyncLock.Release();
@@ -316,6 +321,10 @@ namespace Prirarix.Runtime.FirebaseCore
             {
                 if (IsConnectedToRoom)
                 {
+                    // Pending leave timers belong to the room being left.
+                    foreach (DelayCounter delayCounter in _clientDisconnectionDelayCounters.Values)
+                        delayCounter.StopDelayCounting();
+                    _clientDisconnectionDelayCounters.Clear();
                     var operationResult = await Room.Dispose();
                     Room = null;
                     return operationResult;

@@ -27,6 +27,7 @@ namespace Prirarix.Runtime.FirebaseCore
         private LocalFilesManageService _localFilesManageService;
 
         private ListenerRegistration _listener;
+        private int _listenVersion;
 
         [Inject]
         public void Construct()
@@ -72,6 +73,7 @@ namespace Prirarix.Runtime.FirebaseCore
             // Any previous room listener is removed first, so switching rooms never leaves two
             // listeners active.
             StopListen();
+            int listenVersion = _listenVersion;
 
             if (_firebaseFirestoreService.Firestore == null)
             {
@@ -94,6 +96,10 @@ namespace Prirarix.Runtime.FirebaseCore
                 return;
             }
 
+            // Stopped or started again during the token check.
+            if (listenVersion != _listenVersion)
+                return;
+
             // This path has to match the one used when saving metadata in
             // FirebaseFirestoreService.
             _listener = _firebaseFirestoreService.Firestore
@@ -109,6 +115,7 @@ namespace Prirarix.Runtime.FirebaseCore
         {
             _listener?.Dispose();
             _listener = null;
+            _listenVersion++;
         }
 
         private void ListenCallback(QuerySnapshot snapshot)

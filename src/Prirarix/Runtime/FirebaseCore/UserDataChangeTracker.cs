@@ -24,6 +24,7 @@ namespace Prirarix.Runtime.FirebaseCore
         private FirebaseFirestoreService _firebaseFirestoreService;
 
         private ListenerRegistration _listener;
+        private int _listenVersion;
         
         [Inject]
         private AvatarCollectionConfig _avatarCollectionConfig;
@@ -74,6 +75,7 @@ namespace Prirarix.Runtime.FirebaseCore
             // Restarting after Firebase initialization and again after login must not stack
             // listeners, and this also resets the first-time flag.
             StopListen();
+            int listenVersion = _listenVersion;
 
             if (_firebaseFirestoreService.Firestore == null)
             {
@@ -87,6 +89,10 @@ namespace Prirarix.Runtime.FirebaseCore
                 Debug.Log("Cannot start listen because Firebase user is not valid");
                 return;
             }
+
+            // Stopped or started again during the token check.
+            if (listenVersion != _listenVersion)
+                return;
 
             _listener = _firebaseFirestoreService.Firestore
                 .Collection(FirebaseService.DEPLOYMENT_FOLDER)
@@ -106,6 +112,7 @@ namespace Prirarix.Runtime.FirebaseCore
             _listener = null;
             UserData = null;
             _isGotUserDataFirstTime = false;
+            _listenVersion++;
         }
 
         private void ListenCallback(DocumentSnapshot snapshot)

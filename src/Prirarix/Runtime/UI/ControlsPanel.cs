@@ -290,15 +290,14 @@ namespace Prirarix.Runtime.UI
 
         private void UpdateScreens()
         {
-            _screens = _agoraManager.GetScreens();
+            _screens = _agoraManager.GetScreens().Where(x => x.type == ScreenCaptureSourceType.ScreenCaptureSourceType_Screen).ToArray();
             int selectedScreen = _screensDropdown.value;
             _screensDropdown.ClearOptions();
 
             foreach (ScreenCaptureSourceInfo screen in _screens)
             {
-                // Only whole screens are listed, so the dropdown can have fewer options than
-                // _screens. OnScreenChanged indexes _screens by dropdown index, which lines up
-                // only while every non-screen source comes after the screens.
+                // Only whole screens are kept in _screens, so OnScreenChanged can index it by
+                // dropdown index.
                 if (screen.type == ScreenCaptureSourceType.ScreenCaptureSourceType_Screen)
                 {
                     TMP_Dropdown.OptionData OptionData = new TMP_Dropdown.OptionData
@@ -310,8 +309,7 @@ namespace Prirarix.Runtime.UI
             }
             _screensDropdown.RefreshShownValue();
             
-            // The check uses all sources, not just the screen ones. An empty list leaves the
-            // dropdown with no options.
+            // An empty list leaves the dropdown with no options.
             if (_screens.Length == 0)
             {
                 Debug.LogWarning("Did not find any screen");

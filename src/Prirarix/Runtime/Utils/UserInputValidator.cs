@@ -32,9 +32,9 @@ namespace Prirarix.Runtime.Utils
                 error = "The name of the room can't be empty";
                 return false;
             }
-            // excludeNames must not be null. The name is compared as given, before trimming, and
-            // case-sensitively, so "Room" does not match "room".
-            if(excludeNames.Contains(roomName))
+            // excludeNames must not be null. The name is compared trimmed, as the format check
+            // takes it, and case-sensitively, so "Room" does not match "room".
+            if(excludeNames.Contains(roomName.Trim()))
             {
                 error = "This room name is already taken. Please try a different name";
                 return false;

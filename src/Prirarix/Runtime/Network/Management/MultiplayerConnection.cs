@@ -145,7 +145,8 @@ namespace Prirarix.Runtime.Network.Management
                     _popupPanel.CreatePopup(PopupType.Info, "Cannot connect because " + operationResult.Message);
                     LogSystem.LogError("Cannot connect to Database with reason: " + operationResult.Message + ". Disconnecting.");
                     OnConnectionProcessInterruptedEvent?.Invoke();
-                    Disconnect();
+                    // Left here, since a queued Disconnect returns early while IsConnected is false.
+                    _agoraManager.Disconnect();
                     return IsConnected = false;
                 }
 

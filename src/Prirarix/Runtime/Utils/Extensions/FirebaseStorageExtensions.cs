@@ -38,7 +38,7 @@ namespace Prirarix.Runtime.Utils.Extensions
             // Passing true forces a token refresh. That adds an auth round trip per listing but
             // never sends an expired token.
             string token = await user.TokenAsync(true);
-            string url = $"{FIREBASE_URL}{storageBucket}{PREFIX_STRING}{prefix}";
+            string url = $"{FIREBASE_URL}{storageBucket}{PREFIX_STRING}{System.Uri.EscapeDataString(prefix)}";
 
             using (UnityWebRequest www =  UnityWebRequest.Get(url))
             {
