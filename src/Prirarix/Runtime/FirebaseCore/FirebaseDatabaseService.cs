@@ -256,7 +256,7 @@ namespace Prirarix.Runtime.FirebaseCore
             try
             {
                 if (UserDataChangeTracker.TryGetUserData(out UserData userData) && 
-                    userData.AgoraReceiverUserId == 0)
+                    userData.AgoraReceiverUserId != 0)
                 {
                     await _firebaseFirestoreService.UploadUserData("agoraReceiverUserId", 0);
                 }
