@@ -345,6 +345,12 @@ namespace Prirarix.Tests
                 Assert.True(cursor.width > 1 && cursor.height > 1);
                 Assert.Equal(cursor.width * cursor.height * 4, cursor.GetRawTextureData().Length);
                 Assert.True(manager.IsCapturing());
+
+                // A second manager leaves the instance to the first and, destroyed during its start delay, never captures.
+                var another = new GameObject("Another").AddComponent<FMDesktopManager>();
+                Assert.Same(manager, FMDesktopManager.instance);
+                Env.Frames(0.5);
+                Assert.False(another.IsCapturing());
             }
             finally
             {
@@ -363,11 +369,11 @@ namespace Prirarix.Tests
             var encoder = new FMYUVCore.FMYUVEncoder();
             encoder.SetFMMediaCaptureMode(FMMediaCaptureMode.Desktop);
             byte[] now = null, later = null;
-            encoder.Encode(texture, w, h, FMYUVCore.FMYUVMode.I420, FMYUVCore.FMCOLORMode.RGB, false, b => now = b?.ToArray());
-            Assert.Equal(w * h * 3 / 2, now.Length);
             encoder.Encode(texture, w, h, FMYUVCore.FMYUVMode.I420, FMYUVCore.FMCOLORMode.RGB, true, b => later = b?.ToArray());
             Env.Until(() => later != null);
             Assert.Equal(w * h * 3 / 2, later.Length);
+            encoder.Encode(texture, w, h, FMYUVCore.FMYUVMode.I420, FMYUVCore.FMCOLORMode.RGB, false, b => now = b?.ToArray());
+            Assert.Equal(w * h * 3 / 2, now.Length);
 
             var decoder = new FMYUVCore.FMYUVDecoder();
             RenderTexture rgb = null;

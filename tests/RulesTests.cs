@@ -616,6 +616,7 @@ namespace Prirarix.Tests
         [Theory]
         [InlineData(254)]
         [InlineData(300)]
+        [InlineData(70000)]
         public void Opus_MultipleFrameBundle_RoundTripsEachLength(int length)
         {
             var arrays = new List<byte[]> { new byte[] { 1, 2 }, Enumerable.Range(0, length).Select(i => (byte)(i * 7)).ToArray(), new byte[] { 3 } };

@@ -1,5 +1,6 @@
 using EvnoTro.FMMedia;
 using System;
+using System.Threading;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -25,27 +26,32 @@ namespace EvnoTro
             private byte[] rawTextureData = new byte[0];
             private FMCOLORMode colorMode;
             private NativeArray<byte> nativeArrayYUV;
+            private readonly SynchronizationContext mainThreadContext = SynchronizationContext.Current;
             #endregion
 
             #region [Public Function]
             public FMYUVEncoder() { }
             /// <summary>
-            /// The finaliser calls Dispose, so Dispose must tolerate running twice and running
-            /// after the fields are already released.
+            /// The engine destroys objects only on its main thread, so the finaliser posts Dispose
+            /// there. Dispose must tolerate running twice and running after the fields are already
+            /// released.
             /// </summary>
             ~FMYUVEncoder()
             {
-                Dispose();
+                mainThreadContext?.Post(_ => Dispose(), null);
             }
 
             public void Dispose()
             {
-                // Only the render texture and native array are released here; the material and the
-                // readback texture stay alive.
+                // The render texture, the readback texture and the material are released here. The
+                // native array only views memory owned by the texture or the readback request, so
+                // it is dropped, not disposed.
                 GameObject.Destroy(rt_yuv);
+                GameObject.Destroy(texture2D_yuv);
+                GameObject.Destroy(MatRGB2YUV);
                 if (nativeArrayYUV.IsCreated)
                 {
-                    nativeArrayYUV.Dispose();
+                    nativeArrayYUV = default;
                 }
             }
 
@@ -198,6 +204,9 @@ namespace EvnoTro
             /// </summary>
             void RenderTextureToRawTextureData(RenderTexture inputRT, Action<byte[]> callback, bool asyncGPUReadback)
             {
+                // Set before the callback, so an exception from the caller's own callback does not
+                // call it a second time.
+                bool successEncoding = false;
                 try
                 {
                     if (asyncGPUReadback)
@@ -212,13 +221,14 @@ namespace EvnoTro
                                 {
                                     // The readback data belongs to the request. The bytes are
                                     // copied into the managed buffer before the callback because
-                                    // the view is only valid inside this handler.
+                                    // the view is only valid inside this handler, and the view is
+                                    // dropped, not disposed, after it.
                                     nativeArrayYUV = request.GetData<byte>(0);
                                     FMCoreTools.NativeArrayCopyTo(nativeArrayYUV, ref rawTextureData);
                                     callback.Invoke(rawTextureData);
                                     if (nativeArrayYUV.IsCreated)
                                     {
-                                        nativeArrayYUV.Dispose();
+                                        nativeArrayYUV = default;
                                     }
                                 }
                                 else
@@ -246,13 +256,17 @@ namespace EvnoTro
 
                         nativeArrayYUV = texture2D_yuv.GetRawTextureData<byte>();
                         FMCoreTools.NativeArrayCopyTo(nativeArrayYUV, ref rawTextureData);
+                        successEncoding = true;
                         callback.Invoke(rawTextureData);
                     }
                 }
                 catch
                 {
                     Debug.Log("Failed Encoding YUV...");
-                    callback.Invoke(null);
+                    if (!successEncoding)
+                    {
+                        callback.Invoke(null);
+                    }
                 }
             }
             #endregion
@@ -319,6 +333,7 @@ namespace EvnoTro
             Texture2D texture2D_yuv;
             private byte[] rawTextureData = new byte[0];
             private NativeArray<byte> nativeArrayRGB;
+            private readonly SynchronizationContext mainThreadContext = SynchronizationContext.Current;
             #endregion
 
             #region [Public Function]
@@ -328,14 +343,16 @@ namespace EvnoTro
             }
             ~FMYUVDecoder()
             {
-                Dispose();
+                mainThreadContext?.Post(_ => Dispose(), null);
             }
 
             /// <summary>
-            /// Releases nothing; rt_rgb and texture2D_yuv live as long as the object.
+            /// Releases rt_rgb and texture2D_yuv; the shared material stays.
             /// </summary>
             public void Dispose()
             {
+                GameObject.Destroy(rt_rgb);
+                GameObject.Destroy(texture2D_yuv);
             }
 
             public void Close()
@@ -507,6 +524,7 @@ namespace EvnoTro
             /// </summary>
             void Decode(byte[] inputYUVData, int inputWidth, int inputHeight, FMYUVMode inputYUVMode, Action<RenderTexture> callback_renderTexture)
             {
+                bool successDecoding = false;
                 try
                 {
                     UpdateRTRGB(inputWidth, inputHeight, inputYUVMode);
@@ -515,11 +533,15 @@ namespace EvnoTro
                     Graphics.Blit(texture2D_yuv, rt_rgb, MatYUV2RGB);
                     // The same rt_rgb is returned on every call and is overwritten by the next
                     // decode.
+                    successDecoding = true;
                     callback_renderTexture.Invoke(rt_rgb);
                 }
                 catch
                 {
-                    callback_renderTexture.Invoke(null);
+                    if (!successDecoding)
+                    {
+                        callback_renderTexture.Invoke(null);
+                    }
                 }
             }
 
@@ -536,10 +558,10 @@ namespace EvnoTro
                     // frame's upload.
                     texture2D_yuv.Apply(updateMipmaps: false, makeNoLongerReadable: false);
                     Graphics.Blit(texture2D_yuv, rt_rgb, MatYUV2RGB);
-                    callback_renderTexture.Invoke(rt_rgb);
                     // The flag stops a second callback when the exception is thrown by the
                     // caller's own callback after a successful decode.
                     successDecoding = true;
+                    callback_renderTexture.Invoke(rt_rgb);
                 }
                 catch
                 {

@@ -69,9 +69,8 @@ namespace EvnoTro.FMDesktop
 
         public int DecreaseRequestUpdateCount()
         {
-            // Returns the value from before the decrement; the read and the write are separate
-            // atomic operations, so the decrement as a whole is not atomic.
-            return requestUpdateCount--;
+            // Returns the value from before the decrement, which is one atomic operation.
+            return (int)System.Threading.Interlocked.Decrement(ref _requestUpdateCount) + 1;
         }
 
         public void RequestUpdate()
@@ -283,11 +282,11 @@ namespace EvnoTro.FMDesktop
         private ScreenCaptureManager screenCaptureManager;
         private void Awake()
         {
-            // A second instance destroys its own component, but the next line still makes it the
-            // instance.
+            // A second instance destroys its own component and leaves the instance as it is.
             if (instance != null && instance != this)
             {
                 Destroy(this);
+                return;
             }
 
             instance = this;
@@ -637,6 +636,8 @@ namespace EvnoTro.FMDesktop
         {
             // The delay before capture starts; OnEnable passes 100 ms.
             await FMCoreTools.AsyncTask.Delay(delayMS);
+            // Disabled or destroyed during the delay.
+            if (stop) return;
 
             cancellationTokenSource_global = new CancellationTokenSource();
             Monitors = GetMonitors();

@@ -56,6 +56,7 @@ namespace EvnoTro.FMMedia
         public class FMJPEGEncoder : FMJPEGCore.FMJPEGEncoder
         {
             private IntPtr tjHandle = IntPtr.Zero;
+            private readonly object tjLock = new object();
 
             ~FMJPEGEncoder()
             {
@@ -63,10 +64,14 @@ namespace EvnoTro.FMMedia
             }
             public override void Dispose()
             {
-                if (tjHandle != IntPtr.Zero)
+                // Waits for a running encode, which uses the handle.
+                lock (tjLock)
                 {
-                    fmjpeg_encoder_close(tjHandle);
-                    tjHandle = IntPtr.Zero;
+                    if (tjHandle != IntPtr.Zero)
+                    {
+                        fmjpeg_encoder_close(tjHandle);
+                        tjHandle = IntPtr.Zero;
+                    }
                 }
                 AppendQueueFMFrame.Clear();
             }
@@ -84,7 +89,11 @@ namespace EvnoTro.FMMedia
                     {
                         state = true;
                     }
-                    if (rc != 0) fmjpeg_encoder_close(tjHandle);
+                    if (rc != 0)
+                    {
+                        fmjpeg_encoder_close(tjHandle);
+                        tjHandle = IntPtr.Zero;
+                    }
 
                     Debug.Log("FMFM COMMON JPEG: " + rc);
 
@@ -141,7 +150,13 @@ namespace EvnoTro.FMMedia
                 {
                     yuvPtr = inputFrame.YUVData.ConvertToIntPtr();
                     jpegBuffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(inputFrame.YUVData.Length);  // JPEG buffer pointer
-                    ulong jpegSize = (ulong)fmjpeg_encoder_encode(tjHandle, yuvPtr, inputFrame.Width, inputFrame.Height, inputFrame.Quality, inputFrame.CompressionMode == FMMediaCompressionMode.OptimizeForSize, jpegBuffer);
+                    ulong jpegSize = 0;
+                    lock (tjLock)
+                    {
+                        // Dispose may have closed the handle since this encode was queued.
+                        if (tjHandle != IntPtr.Zero)
+                            jpegSize = (ulong)fmjpeg_encoder_encode(tjHandle, yuvPtr, inputFrame.Width, inputFrame.Height, inputFrame.Quality, inputFrame.CompressionMode == FMMediaCompressionMode.OptimizeForSize, jpegBuffer);
+                    }
                     if (jpegBuffer != IntPtr.Zero && jpegSize > 0)
                     {
                         jpegBytes = FMCoreTools.ConvertToByteArray(jpegBuffer, (int)jpegSize);
@@ -192,6 +207,7 @@ namespace EvnoTro.FMMedia
             private IntPtr tjHandle = IntPtr.Zero;
 
             private System.Threading.CancellationTokenSource cancellationTokenSource_global;
+            private readonly object tjLock = new object();
 
             ~FMJPEGDecoder()
             {
@@ -221,10 +237,14 @@ namespace EvnoTro.FMMedia
             {
                 StopAllAsync();
 
-                if (tjHandle != IntPtr.Zero)
+                // Waits for a running decode, which uses the handle.
+                lock (tjLock)
                 {
-                    fmjpeg_decoder_close(tjHandle);
-                    tjHandle = IntPtr.Zero;
+                    if (tjHandle != IntPtr.Zero)
+                    {
+                        fmjpeg_decoder_close(tjHandle);
+                        tjHandle = IntPtr.Zero;
+                    }
                 }
                 AppendQueueInputJPEGBuffer.Clear();
             }
@@ -243,7 +263,11 @@ namespace EvnoTro.FMMedia
                     {
                         state = true;
                     }
-                    if (rc != 0) fmjpeg_decoder_close(tjHandle);
+                    if (rc != 0)
+                    {
+                        fmjpeg_decoder_close(tjHandle);
+                        tjHandle = IntPtr.Zero;
+                    }
 
                 }
                 catch
@@ -270,13 +294,19 @@ namespace EvnoTro.FMMedia
                 if (!Decoding)
                 {
                     Decoding = true;
-                    FMFrameData yuvFrame = new FMFrameData();
-                    if (asyncMode)
-                        yuvFrame = await Task.Run(() => DecodeJPEGToYUV(GetTheLatestJPEG()));
-                    else
-                        yuvFrame = DecodeJPEGToYUV(GetTheLatestJPEG());
-                    Callback.Invoke(yuvFrame);
-                    Decoding = false;
+                    try
+                    {
+                        FMFrameData yuvFrame = new FMFrameData();
+                        if (asyncMode)
+                            yuvFrame = await Task.Run(() => DecodeJPEGToYUV(GetTheLatestJPEG()));
+                        else
+                            yuvFrame = DecodeJPEGToYUV(GetTheLatestJPEG());
+                        Callback.Invoke(yuvFrame);
+                    }
+                    finally
+                    {
+                        Decoding = false;
+                    }
                 }
                 await AsyncTask.Yield();
             }
@@ -285,32 +315,37 @@ namespace EvnoTro.FMMedia
             {
                 FMFrameData yuvFrame = new FMFrameData();
                 IntPtr jpegPtr = IntPtr.Zero;
-                try
+                lock (tjLock)
                 {
-                    jpegPtr = inputJPEG.ConvertToIntPtr();
-                    ulong yuvSize = (ulong)fmjpeg_decoder_getYUVSize(tjHandle, jpegPtr, inputJPEG.Length); // get YUV buffer size
-                    yuvFrame.YUVPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)yuvSize);  // YUV buffer pointer
-                    var rc = fmjpeg_decoder_decode(tjHandle, jpegPtr, inputJPEG.Length, yuvFrame.YUVPtr, (int)yuvSize); // get YUV
-                    if ((int)yuvSize >= rc && rc > 0)
+                    try
                     {
-                        yuvFrame.Width = fmjpeg_decoder_getWidth(tjHandle);
-                        yuvFrame.Height = fmjpeg_decoder_getHeight(tjHandle);
-                        yuvFrame.YUVPtrLength = rc;
+                        // Dispose may have closed the handle since this decode was queued.
+                        if (stoppedOrCancelled()) return yuvFrame;
+                        jpegPtr = inputJPEG.ConvertToIntPtr();
+                        ulong yuvSize = (ulong)fmjpeg_decoder_getYUVSize(tjHandle, jpegPtr, inputJPEG.Length); // get YUV buffer size
+                        yuvFrame.YUVPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)yuvSize);  // YUV buffer pointer
+                        var rc = fmjpeg_decoder_decode(tjHandle, jpegPtr, inputJPEG.Length, yuvFrame.YUVPtr, (int)yuvSize); // get YUV
+                        if ((int)yuvSize >= rc && rc > 0)
+                        {
+                            yuvFrame.Width = fmjpeg_decoder_getWidth(tjHandle);
+                            yuvFrame.Height = fmjpeg_decoder_getHeight(tjHandle);
+                            yuvFrame.YUVPtrLength = rc;
+                        }
+                        else
+                        {
+                            yuvFrame.Dispose();
+                        }
                     }
-                    else
+                    catch
                     {
                         yuvFrame.Dispose();
                     }
-                }
-                catch
-                {
-
-                }
-                finally
-                {
-                    if (jpegPtr != IntPtr.Zero)
+                    finally
                     {
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(jpegPtr);
+                        if (jpegPtr != IntPtr.Zero)
+                        {
+                            System.Runtime.InteropServices.Marshal.FreeHGlobal(jpegPtr);
+                        }
                     }
                 }
                 return yuvFrame;

@@ -542,7 +542,8 @@ namespace EvnoTro.FMMedia
 				foreach (byte[] array in byteArrays) 
 				{
 					// Lengths from 0 to 254 fit in a single byte. The value 255 is reserved as the
-					// marker for a longer length.
+					// marker for a longer length; a 2-byte length of 0 after it, which no shorter
+					// array uses, marks a 4-byte length.
 					if (array.Length < 255) 
 					{
 						// For arrays shorter than 255 bytes, use 1 byte to represent the length
@@ -561,7 +562,8 @@ namespace EvnoTro.FMMedia
 					{
 						// For larger arrays, use 4 bytes to represent the length
 						byte[] lengthBytes = BitConverter.GetBytes(array.Length);
-						// In this branch no marker byte is written ahead of the 4 length bytes.
+						// The marker and a 2-byte zero come ahead of the 4 length bytes.
+						stream.Write(new byte[] { 255, 0, 0 }, 0, 3);
 						stream.Write(lengthBytes, 0, lengthBytes.Length);
 					}
 
@@ -604,7 +606,7 @@ namespace EvnoTro.FMMedia
 						byte flag = reader.ReadByte();
 
 						// Because a byte can never exceed 255, only the 1-byte and 2-byte paths
-						// can be taken here.
+						// can be taken here; a 2-byte zero means 4 length bytes follow.
 						if (flag < 255) 
 						{
 							// Length is 1 byte
@@ -614,6 +616,7 @@ namespace EvnoTro.FMMedia
 						{
 							// Length is 2 bytes
 							length = reader.ReadUInt16();
+							if (length == 0) length = reader.ReadInt32();
 						} 
 						else 
 						{

@@ -251,12 +251,13 @@ namespace EvnoTro.FMZip
                     {
 
                     }
-                    // Set even when compression throws, so the frame loop below always ends.
-                    _taskCompleted = true;
+                    // Set even when compression throws, so the frame loop below always ends. The
+                    // volatile write makes the result visible before the flag.
+                    Volatile.Write(ref _taskCompleted, true);
                 });
                 // Yields once per frame until the task finishes, so the main thread is not
                 // blocked.
-                while (_taskCompleted == false)
+                while (Volatile.Read(ref _taskCompleted) == false)
                 {
                     yield return null;
                 }
@@ -295,9 +296,9 @@ namespace EvnoTro.FMZip
                     {
                     }
                     // Set even when decompression throws, so the frame loop below always ends.
-                    _taskCompleted = true;
+                    Volatile.Write(ref _taskCompleted, true);
                 });
-                while (_taskCompleted == false)
+                while (Volatile.Read(ref _taskCompleted) == false)
                 {
                     yield return null;
                 }

@@ -58,7 +58,8 @@ namespace Unity.Collections
         internal NativeBuffer _buffer;
         private readonly int _length;
         /// <summary>
-        /// A view (a texture's pixels, readback data) does not own its memory: Dispose leaves it.
+        /// A view (a texture's pixels, readback data) does not own its memory: Dispose refuses it, as
+        /// the engine does.
         /// </summary>
         private readonly bool _view;
 
@@ -100,7 +101,8 @@ namespace Unity.Collections
 
         public void Dispose()
         {
-            if (!_view) _buffer?.Free();
+            if (_view) throw new InvalidOperationException("This NativeArray views memory it does not own and cannot be disposed");
+            _buffer?.Free();
             _buffer = null;
         }
 
