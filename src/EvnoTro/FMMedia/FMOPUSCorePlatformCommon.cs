@@ -185,6 +185,8 @@ namespace EvnoTro.FMMedia
 					throw new ArgumentOutOfRangeException(nameof(inputChannels));
 				}
 
+				// A second Open closes the encoder the first one made.
+				if (encoder!=IntPtr.Zero) fmopus_encoder_close(encoder);
 				encoder=fmopus_encoder_create();
                 if(fmopus_encoder_open(encoder,InputSamplingRate,InputChannels,(int)InputStreamMode,MaxPacketSize)==0)
                 {
@@ -439,6 +441,8 @@ namespace EvnoTro.FMMedia
 					return isSuccess;
 				}
 
+				// A second Open closes the decoder the first one made.
+				if (decoder!=IntPtr.Zero) fmopus_decoder_close(decoder);
 				decoder=fmopus_decoder_create();
                 if(fmopus_decoder_open(decoder,InputSamplingRate,InputChannels)==0)
                 {
