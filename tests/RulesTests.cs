@@ -586,7 +586,7 @@ namespace Prirarix.Tests
             Env.Init();
             byte[] jpeg = null;
             var encoder = FMJPEGCore.CreateEncoder();
-            encoder.Encode(LibraryJobsTests.Yuv(16, 16), 16, 16, 90, FMMediaCompressionMode.OptimizeForLatency, false);
+            encoder.Encode(LibraryTests.Yuv(16, 16), 16, 16, 90, FMMediaCompressionMode.OptimizeForLatency, false);
             Assert.Null(jpeg);
             FMFrameData frame = null;
             var decoder = FMJPEGCore.CreateDecoder();
@@ -634,8 +634,8 @@ namespace Prirarix.Tests
             Assert.True(encoder.Open(32, 32, 30, 500000, 30, 8, 1, 1, results.Add, 1));
             encoder.Encode(null, false);
             Assert.Equal(new byte[][] { null }, results);
-            encoder.Encode(LibraryJobsTests.Yuv(32, 32), false);
-            encoder.Encode(LibraryJobsTests.Yuv(32, 32), false);
+            encoder.Encode(LibraryTests.Yuv(32, 32), false);
+            encoder.Encode(LibraryTests.Yuv(32, 32), false);
             Assert.True(FMVPXCore.IsVp8Keyframe(results[1], out _, out _));
             Assert.False(FMVPXCore.IsVp8Keyframe(results[2], out int w, out int h));
             Assert.False(FMVPXCore.IsVp8Keyframe(new byte[9], out w, out h));

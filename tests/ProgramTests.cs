@@ -8,9 +8,9 @@ using Xunit;
 
 namespace Prirarix.Tests
 {
-    /// <summary>Jobs 1-23: the program started from host/ and driven as a person does.</summary>
+    /// <summary>The program started from host/ and driven as a person does.</summary>
     [Collection("program")]
-    public class ProgramJobsTests
+    public class ProgramTests
     {
         private const string Dimmed = "Popups (over a dimmed background):";
 
@@ -38,7 +38,7 @@ namespace Prirarix.Tests
         [InlineData("none")]
         [InlineData("saved")]
         [InlineData("stale")]
-        public void Job01_StartUp_OpensSignIn_Profile_OrSaysTheSessionFailed(string session)
+        public void StartUp_OpensSignIn_Profile_OrSaysTheSessionFailed(string session)
         {
             using (var app = new App())
             {
@@ -67,7 +67,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job02_GuestSignIn_ShowsGuest_OrAFailurePopupThatReturnsInteraction()
+        public void GuestSignIn_ShowsGuest_OrAFailurePopupThatReturnsInteraction()
         {
             using (var app = new App())
             {
@@ -84,7 +84,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job03_Register_WarnsLive_CreatesOrLinksAccounts_AndShowsErrors()
+        public void Register_WarnsLive_CreatesOrLinksAccounts_AndShowsErrors()
         {
             using (var app = new App())
             {
@@ -123,7 +123,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job04_LogIn_WithEmailAndPassword_WrongOnesAreRefused()
+        public void LogIn_WithEmailAndPassword_WrongOnesAreRefused()
         {
             using (var app = new App())
             {
@@ -138,7 +138,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job05_ProfileRecord_DefaultsForANewUser_LaterChangesTracked()
+        public void ProfileRecord_DefaultsForANewUser_LaterChangesTracked()
         {
             using (var app = new App())
             {
@@ -158,7 +158,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job06_ProfilePanel_NicknameCleanedAndSaved_AvatarLinkBehindConfirm()
+        public void ProfilePanel_NicknameCleanedAndSaved_AvatarLinkBehindConfirm()
         {
             using (var app = new App())
             {
@@ -186,7 +186,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job07_LogOut_BackToSignIn_NotWhileConnected()
+        public void LogOut_BackToSignIn_NotWhileConnected()
         {
             using (var app = new App())
             {
@@ -203,7 +203,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job08_Connect_ToTheVrAppsRoom_PresenceAddressAndCooldown()
+        public void Connect_ToTheVrAppsRoom_PresenceAddressAndCooldown()
         {
             using (var app = new App("PRIRARIX_AGORA_CERTIFICATE=app-certificate"))
             {
@@ -244,7 +244,7 @@ namespace Prirarix.Tests
         [InlineData("room name")]
         [InlineData("presence gone")]
         [InlineData("agora failed")]
-        public void Job09_Disconnect_ByEachCause_OpensProfileAndSavesQuitTime(string cause)
+        public void Disconnect_ByEachCause_OpensProfileAndSavesQuitTime(string cause)
         {
             using (var app = new App(cause == "agora failed" ? new[] { "PRIRARIX_AGORA_CERTIFICATE=another-certificate" } : new string[0]))
             {
@@ -279,7 +279,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job10_RoomPresence_HeartbeatAndThePairedClientLeaving()
+        public void RoomPresence_HeartbeatAndThePairedClientLeaving()
         {
             using (var app = new App())
             {
@@ -300,7 +300,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job11_ScreenChoice_ListsRestoresAndCaptures_RefusalShowsPopup()
+        public void ScreenChoice_ListsRestoresAndCaptures_RefusalShowsPopup()
         {
             using (var app = new App("PRIRARIX_SCREENS=Left,Right"))
             {
@@ -326,7 +326,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job12_ShareVideoAndAudio_OnAndOff()
+        public void ShareVideoAndAudio_OnAndOff()
         {
             using (var app = new App())
             {
@@ -349,7 +349,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job13_OutputAudioDevice_FilteredSavedAndLoopedBack_PopupsWhenMissing()
+        public void OutputAudioDevice_FilteredSavedAndLoopedBack_PopupsWhenMissing()
         {
             using (var app = new App("PRIRARIX_PLAYBACK_DEVICES=Default Output,Studio Speakers,PrirarixAudio,USB DAC"))
             {
@@ -376,7 +376,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job14_Refresh_RebuildsScreensDevicesAndButtons()
+        public void Refresh_RebuildsScreensDevicesAndButtons()
         {
             using (var app = new App())
             {
@@ -394,7 +394,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job15_ScreenDisplay_ShowsTheCapturedFrame_TheTabReturnsToIt()
+        public void ScreenDisplay_ShowsTheCapturedFrame_TheTabReturnsToIt()
         {
             using (var app = new App("PRIRARIX_SCREEN_SIZE=640x360"))
             {
@@ -446,7 +446,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job16_Stream_FramesReachTheRoomAtTheScaledSize_ServerRestartsOnAnErrorLine_EndsWithTheProgram()
+        public void Stream_FramesReachTheRoomAtTheScaledSize_ServerRestartsOnAnErrorLine_EndsWithTheProgram()
         {
             using (var app = new App("PRIRARIX_SCREEN_SIZE=2160x1440"))
             {
@@ -471,7 +471,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job17_FileSharing_UploadOpenClearAndBack()
+        public void FileSharing_UploadOpenClearAndBack()
         {
             string dir = H.TempDir();
             string a = Path.Combine(dir, "notes.txt"), b = Path.Combine(dir, "data.bin");
@@ -519,7 +519,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job18_SharedFilesSync_AddedChangedAndRemovedFiles_FolderEmptiedAtStart()
+        public void SharedFilesSync_AddedChangedAndRemovedFiles_FolderEmptiedAtStart()
         {
             using (var app = new App())
             {
@@ -548,7 +548,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job19_Popups_OverADimmedBackground_ConfirmsTwoButtons_BusyIndicatorWhileHeld()
+        public void Popups_OverADimmedBackground_ConfirmsTwoButtons_BusyIndicatorWhileHeld()
         {
             using (var app = new App("PRIRARIX_PLAYBACK_DEVICES="))
             {
@@ -580,7 +580,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job20_LogOverlay_ErrorsAppended_SpaceDimsOrShows_NotWhileTyping()
+        public void LogOverlay_ErrorsAppended_SpaceDimsOrShows_NotWhileTyping()
         {
             using (var app = new App())
             {
@@ -603,7 +603,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job21_TabAndShiftTab_MoveBetweenFields()
+        public void TabAndShiftTab_MoveBetweenFields()
         {
             using (var app = new App())
             {
@@ -618,7 +618,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job22_Tooltip_ShowsAfterResting_HidesAfterLeaving_StaysWhileOnIt()
+        public void Tooltip_ShowsAfterResting_HidesAfterLeaving_StaysWhileOnIt()
         {
             const string tip = "Controls/RefreshButton/Tooltip: Lists the screens and audio devices again";
             using (var app = new App())
@@ -640,7 +640,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job23_DropdownList_IsAtLeast200High()
+        public void DropdownList_IsAtLeast200High()
         {
             using (var app = new App())
             {

@@ -27,9 +27,9 @@ namespace Prirarix.Tests
 {
     public class Runner : MonoBehaviour { }
 
-    /// <summary>Jobs 24-35: the public calls and the EvnoTro library, called as their callers would.</summary>
+    /// <summary>The public calls and the EvnoTro library, called as their callers would.</summary>
     [Collection("loop")]
-    public class LibraryJobsTests
+    public class LibraryTests
     {
         public class Prefs
         {
@@ -38,7 +38,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job24_PerUserCloudFiles_UploadDownloadParse_AndDownloadUserData()
+        public void PerUserCloudFiles_UploadDownloadParse_AndDownloadUserData()
         {
             Env.Init();
             var storage = Env.Get<FirebaseStorageService>();
@@ -70,7 +70,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job25_RoomNameAndOptionalPassword_Validation()
+        public void RoomNameAndOptionalPassword_Validation()
         {
             Env.Init();
             Assert.True(UserInputValidator.IsValidRoomName("Lab_1", new[] { "Taken" }, out string error));
@@ -83,7 +83,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job26_AgoraManager_InputDevices_BigScreenState_RemoteMuting()
+        public void AgoraManager_InputDevices_BigScreenState_RemoteMuting()
         {
             Env.Init();
             var go = new GameObject("Agora");
@@ -136,7 +136,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job27_AssetButton_ColourIconSelectionAndClick()
+        public void AssetButton_ColourIconSelectionAndClick()
         {
             Env.Init();
             var go = Ui("AssetButton", typeof(Button), typeof(AssetButton));
@@ -173,7 +173,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job28_AvatarCollectionConfig_LookUps()
+        public void AvatarCollectionConfig_LookUps()
         {
             Env.Init();
             var config = Env.Avatars("a", "b", "c");
@@ -213,7 +213,7 @@ namespace Prirarix.Tests
         private static double LumaError(byte[] a, byte[] b, int count) => Enumerable.Range(0, count).Average(i => Math.Abs(a[i] - b[i]));
 
         [Fact]
-        public void Job29_Jpeg_Yuv420FrameToJpegAndBack()
+        public void Jpeg_Yuv420FrameToJpegAndBack()
         {
             Env.Init();
             const int w = 64, h = 48;
@@ -236,7 +236,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job30_Opus_PcmToOpusAndBack()
+        public void Opus_PcmToOpusAndBack()
         {
             Env.Init();
             const int rate = 16000, frameSize = 320, frames = 5;
@@ -263,7 +263,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job31_Vp8_YuvFrameToVp8AndBack()
+        public void Vp8_YuvFrameToVp8AndBack()
         {
             Env.Init();
             const int w = 64, h = 48;
@@ -286,7 +286,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job32_GZip_PlainAsyncAndCoroutine()
+        public void GZip_PlainAsyncAndCoroutine()
         {
             Env.Init();
             byte[] data = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Range(0, 800).Select(i => "frame " + i + ";")));
@@ -315,7 +315,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job33_DesktopCapture_MonitorFramesAndCursorAsTextures()
+        public void DesktopCapture_MonitorFramesAndCursorAsTextures()
         {
             Env.Init();
             var manager = new GameObject("Desktop").AddComponent<FMDesktopManager>();
@@ -359,7 +359,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job34_YuvConversion_EncoderAndDecoder()
+        public void YuvConversion_EncoderAndDecoder()
         {
             Env.Init();
             const int w = 64, h = 48;
@@ -385,7 +385,7 @@ namespace Prirarix.Tests
         }
 
         [Fact]
-        public void Job35_Helpers_PadSizeByteJoiningPacketsAndFunctions()
+        public void Helpers_PadSizeByteJoiningPacketsAndFunctions()
         {
             Env.Init();
             var size = new Vector2(1366, 770);
