@@ -231,21 +231,21 @@ namespace EvnoTro.FMMedia
             {
                 byte[] result = null;
 
-                IntPtr renderred = IntPtr.Zero;
-                IntPtr rawLoaded = IntPtr.Zero;
+                IntPtr yuvPtr = IntPtr.Zero;
+                IntPtr vp8Buffer = IntPtr.Zero;
 
                 try
                 {
-                    renderred = FMCoreTools.ConvertToIntPtr(inputYUV);
+                    yuvPtr = FMCoreTools.ConvertToIntPtr(inputYUV);
                     // The output buffer is sized to the input YUV length, which sets the upper
                     // bound on how many bytes the encoder can write.
-                    rawLoaded = Marshal.AllocHGlobal(inputYUV.Length);
+                    vp8Buffer = Marshal.AllocHGlobal(inputYUV.Length);
 
-                    UIntPtr bufferSize = fmvpx_encoder_encode(encoder, renderred, Width, Height, rawLoaded);
+                    UIntPtr bufferSize = fmvpx_encoder_encode(encoder, yuvPtr, Width, Height, vp8Buffer);
 
-                    if (rawLoaded != IntPtr.Zero && (ulong)bufferSize > 0)
+                    if (vp8Buffer != IntPtr.Zero && (ulong)bufferSize > 0)
                     {
-                        result = FMCoreTools.ConvertToByteArray(rawLoaded, (int)(ulong)bufferSize);
+                        result = FMCoreTools.ConvertToByteArray(vp8Buffer, (int)(ulong)bufferSize);
                     }
                 }
                 catch (Exception e)
@@ -257,13 +257,13 @@ namespace EvnoTro.FMMedia
                     // Encoding is cleared before the callback, so a later Encode call may start
                     // while this result is still being delivered.
                     Encoding = false;
-                    if (renderred != IntPtr.Zero)
+                    if (yuvPtr != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(renderred);
+                        Marshal.FreeHGlobal(yuvPtr);
                     }
-                    if (rawLoaded != IntPtr.Zero)
+                    if (vp8Buffer != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(rawLoaded);
+                        Marshal.FreeHGlobal(vp8Buffer);
                     }
                 }
                 // Runs outside the try block, so a failed encode is reported as a null result in
@@ -423,25 +423,25 @@ namespace EvnoTro.FMMedia
                 {
                     Decoding = true;
 
-                    FMFrameData _frame = new FMFrameData();
+                    FMFrameData frame = new FMFrameData();
 
                     if (asyncMode)
                     {
 
-                        _frame = await Task.Run(() =>
+                        frame = await Task.Run(() =>
                         {
-                            FMFrameData temp = new FMFrameData();
+                            FMFrameData newestFrame = new FMFrameData();
                             while (GetVP8Count() > 0 && !stoppedOrCancelled())
                             {
                                 if (AppendQueueInputVP8Buffer.TryDequeue(out byte[] data))
                                 {
                                     // Each earlier decoded frame is disposed, so only the newest
                                     // one is kept and its native buffer is not leaked.
-                                    temp.Dispose();
-                                    temp = DecodeVP8ToYUV(data);
+                                    newestFrame.Dispose();
+                                    newestFrame = DecodeVP8ToYUV(data);
                                 }
                             }
-                            return temp;
+                            return newestFrame;
                         });
                     }
                     else
@@ -450,8 +450,8 @@ namespace EvnoTro.FMMedia
                         {
                             if (AppendQueueInputVP8Buffer.TryDequeue(out byte[] data))
                             {
-                                _frame.Dispose();
-                                _frame = DecodeVP8ToYUV(data);
+                                frame.Dispose();
+                                frame = DecodeVP8ToYUV(data);
                             }
 
                             // Waits 1 ms per frame so the synchronous path does not hold the
@@ -462,7 +462,7 @@ namespace EvnoTro.FMMedia
 
                     // The frame handed to Callback is passed on, and this method does not dispose
                     // it afterwards.
-                    Callback(_frame);
+                    Callback(frame);
                     Decoding = false;
                 }
                 await FMCoreTools.AsyncTask.Yield();
@@ -477,13 +477,13 @@ namespace EvnoTro.FMMedia
                 int yuvLength = Width * Height * 3 / 2;
                 FMFrameData result = new FMFrameData();
 
-                IntPtr renderred = IntPtr.Zero;
+                IntPtr vp8Ptr = IntPtr.Zero;
                 
                 try
                 {
-                    renderred = FMCoreTools.ConvertToIntPtr(vp8Data);
+                    vp8Ptr = FMCoreTools.ConvertToIntPtr(vp8Data);
                     result.YUVPtr = Marshal.AllocHGlobal(yuvLength);
-                    int sizeOfFrame = fmvpx_decoder_decode(decoder, renderred, vp8Data.Length, result.YUVPtr, yuvLength);
+                    int sizeOfFrame = fmvpx_decoder_decode(decoder, vp8Ptr, vp8Data.Length, result.YUVPtr, yuvLength);
                     // A frame is accepted only when the byte count is positive and fits the
                     // buffer; otherwise YUVPtr is released and an empty frame is returned.
                     if(yuvLength >= sizeOfFrame && sizeOfFrame > 0)
@@ -505,9 +505,9 @@ namespace EvnoTro.FMMedia
                 }
                 finally
                 {
-                    if (renderred != IntPtr.Zero)
+                    if (vp8Ptr != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(renderred);
+                        Marshal.FreeHGlobal(vp8Ptr);
                     }
                 }
                 
