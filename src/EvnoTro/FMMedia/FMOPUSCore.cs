@@ -218,15 +218,15 @@ namespace EvnoTro.FMMedia
 			{
 				// This stays null when the queue is already empty, so callers must handle a null
 				// result.
-				byte[] lastestPCM=null;
+				byte[] latestPCM=null;
 				// The loop drains the whole queue. Every item except the newest is discarded,
 				// which drops older audio instead of letting a backlog build up.
-				while(AppendQueueInputPCM.TryDequeue(out byte[] datas))
+				while(AppendQueueInputPCM.TryDequeue(out byte[] queuedPCM))
 				{
-					lastestPCM=datas;
+					latestPCM=queuedPCM;
 				}
 				// Only the newest buffer survives, and the queue is left empty.
-				return lastestPCM;
+				return latestPCM;
 			}
 			#endregion
 		}
@@ -375,14 +375,14 @@ namespace EvnoTro.FMMedia
 			internal byte[] GetTheLatestOPUS()
 			{
 				// The result is null when nothing has been queued.
-				byte[] lastestOPUS=null;
+				byte[] latestOPUS=null;
 				// Draining keeps only the last packet and drops everything older, which bounds
 				// latency rather than guaranteeing complete playback.
-				while(AppendQueueInputOPUSBuffer.TryDequeue(out byte[] datas))
+				while(AppendQueueInputOPUSBuffer.TryDequeue(out byte[] queuedOPUS))
 				{
-					lastestOPUS=datas;
+					latestOPUS=queuedOPUS;
 				}
-				return lastestOPUS;
+				return latestOPUS;
 			}
 			#endregion
 		}

@@ -245,15 +245,15 @@ namespace EvnoTro.FMMedia
 			/// </summary>
 			internal byte[] GetTheLatestYUV()
 			{
-				byte[] lastestYUV=null;
+				byte[] latestYUV=null;
 				// Draining keeps only the newest frame and discards queued older frames, trading
 				// completeness for latency.
-				while (AppendQueueInputYUV.TryDequeue(out byte[] datas))
+				while (AppendQueueInputYUV.TryDequeue(out byte[] queuedYUV))
 				{
-					lastestYUV=datas;
+					latestYUV=queuedYUV;
 				}
 				// The result is null if no frame was queued.
-				return lastestYUV;
+				return latestYUV;
 			}
 			#endregion
 		}
@@ -398,14 +398,14 @@ namespace EvnoTro.FMMedia
 			/// </summary>
 			internal byte[] GetTheLatestVP8()
 			{
-				byte[] lastestVP8=null;
+				byte[] latestVP8=null;
 				// Every packet except the newest is dropped. The result is null when the queue is
 				// empty.
-				while(AppendQueueInputVP8Buffer.TryDequeue(out byte[] datas))
+				while(AppendQueueInputVP8Buffer.TryDequeue(out byte[] queuedVP8))
 				{
-					lastestVP8=datas;
+					latestVP8=queuedVP8;
 				}
-				return lastestVP8;
+				return latestVP8;
 			}
 			#endregion
 		}
