@@ -58,10 +58,10 @@ namespace EvnoTro.FMMedia
 		/// <param name="pcmSize">Size of the PCM.</param>
 		/// <param name="data">The data.</param>
 		/// <param name="frameSize">Size of the frame.</param>
-		/// <param name="pcmBitDepthDepth">The PCM bit depth depth.</param>
+		/// <param name="pcmBitDepth">The PCM bit depth.</param>
 		/// <returns>System.Int32.</returns>
 		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern int fmopus_encoder_encode(IntPtr encoder, IntPtr pcmPtr, int pcmSize, IntPtr data,int frameSize,int pcmBitDepthDepth);
+        internal static extern int fmopus_encoder_encode(IntPtr encoder, IntPtr pcmPtr, int pcmSize, IntPtr data,int frameSize,int pcmBitDepth);
 		#endregion
 		#region Decoder Methods
 		/// <summary>
@@ -93,10 +93,10 @@ namespace EvnoTro.FMMedia
 		/// <param name="opusSize">Size of the op us.</param>
 		/// <param name="pcmData">The PCM data.</param>
 		/// <param name="frameSize">Size of the frame.</param>
-		/// <param name="pcmBitDepthDepth">The PCM bit depth depth.</param>
+		/// <param name="pcmBitDepth">The PCM bit depth.</param>
 		/// <returns>System.Int32.</returns>
 		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-		internal static extern int fmopus_decoder_decode(IntPtr decoder, IntPtr opusPtr, int opusSize, IntPtr pcmData,int frameSize,int pcmBitDepthDepth);
+		internal static extern int fmopus_decoder_decode(IntPtr decoder, IntPtr opusPtr, int opusSize, IntPtr pcmData,int frameSize,int pcmBitDepth);
 		#endregion
 		#endregion
 
