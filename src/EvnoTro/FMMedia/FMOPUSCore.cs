@@ -603,16 +603,16 @@ namespace EvnoTro.FMMedia
 						int length;
 						// The first byte decides how many length bytes follow, mirroring the
 						// writer.
-						byte flag = reader.ReadByte();
+						byte lengthMarker = reader.ReadByte();
 
 						// Because a byte can never exceed 255, only the 1-byte and 2-byte paths
 						// can be taken here; a 2-byte zero means 4 length bytes follow.
-						if (flag < 255) 
+						if (lengthMarker < 255) 
 						{
 							// Length is 1 byte
-							length = flag;
+							length = lengthMarker;
 						} 
-						else if (flag == 255) 
+						else if (lengthMarker == 255) 
 						{
 							// Length is 2 bytes
 							length = reader.ReadUInt16();

@@ -258,28 +258,28 @@ namespace EvnoTro.FMMedia
 			/// <param name="combineMultipleOpusFrames">if set to <c>true</c> [combine multiple opus frames].</param>
 			private void EncodePCMToMultipleOPUSTask(byte[] inputPcmSamples,int inputFrameCount,int pcmBitDepth,bool combineMultipleOpusFrames)
             {
-                int bytesPerSampleFrame=(inputPcmSamples.Length / inputFrameCount);
+                int bytesPerFrame=(inputPcmSamples.Length / inputFrameCount);
 
-                byte[] shiftByteArray=new byte[bytesPerSampleFrame];
+                byte[] frameBytes=new byte[bytesPerFrame];
 
                 // Copy the bytes for the current iteration
                 if(combineMultipleOpusFrames)
                 {
-                    List<byte[]> datas=new List<byte[]>();
+                    List<byte[]> encodedFrames=new List<byte[]>();
                     for(int i=0;i<inputFrameCount;i++)
                     {
-                        Buffer.BlockCopy(inputPcmSamples,(i * bytesPerSampleFrame),shiftByteArray,0,shiftByteArray.Length);
-                        byte[] encodedResult=EncodeFrame(shiftByteArray,pcmBitDepth);
-                        datas.Add(encodedResult);
+                        Buffer.BlockCopy(inputPcmSamples,(i * bytesPerFrame),frameBytes,0,frameBytes.Length);
+                        byte[] encodedResult=EncodeFrame(frameBytes,pcmBitDepth);
+                        encodedFrames.Add(encodedResult);
                     }
-                    CallbackInOrder(FMOPUSCore.EncodeMultipleByteArrays(datas));
+                    CallbackInOrder(FMOPUSCore.EncodeMultipleByteArrays(encodedFrames));
                 }
                 else
                 {
                     for(int i=0;i<inputFrameCount;i++)
                     {
-                        Buffer.BlockCopy(inputPcmSamples,(i * bytesPerSampleFrame),shiftByteArray,0,shiftByteArray.Length);
-                        CallbackInOrder(EncodeFrame(shiftByteArray,pcmBitDepth));
+                        Buffer.BlockCopy(inputPcmSamples,(i * bytesPerFrame),frameBytes,0,frameBytes.Length);
+                        CallbackInOrder(EncodeFrame(frameBytes,pcmBitDepth));
                     }
                 }
                 Encoding=false;
