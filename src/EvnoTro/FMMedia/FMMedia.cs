@@ -67,12 +67,10 @@ namespace EvnoTro.FMMedia
         /// </summary>
         public static FMMediaAudioSampleRate GetClosestFMMediaAudioSampleRate(int systemSampleRate)
         {
-            var closestValue = Enum.GetValues(typeof(FMMediaAudioSampleRate))
+            return Enum.GetValues(typeof(FMMediaAudioSampleRate))
                 .Cast<FMMediaAudioSampleRate>()
                 .OrderBy(rate => Math.Abs((int)rate - systemSampleRate))
                 .First();
-
-            return closestValue;
         }
 
         /// <summary>

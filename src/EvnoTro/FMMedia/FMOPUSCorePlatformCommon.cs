@@ -269,8 +269,7 @@ namespace EvnoTro.FMMedia
                     for(int i=0;i<inputFrameCount;i++)
                     {
                         Buffer.BlockCopy(inputPcmSamples,(i * bytesPerFrame),frameBytes,0,frameBytes.Length);
-                        byte[] encodedResult=EncodeFrame(frameBytes,pcmBitDepth);
-                        encodedFrames.Add(encodedResult);
+                        encodedFrames.Add(EncodeFrame(frameBytes,pcmBitDepth));
                     }
                     CallbackInOrder(FMOPUSCore.EncodeMultipleByteArrays(encodedFrames));
                 }
@@ -308,8 +307,7 @@ namespace EvnoTro.FMMedia
 
                     if(encodedSize>0)
                     {
-                        byte[] opusData=FMCoreTools.ConvertToByteArray(outDataPtr,encodedSize);
-                        return opusData;
+                        return FMCoreTools.ConvertToByteArray(outDataPtr,encodedSize);
                     }
                 }
                 catch(Exception ex)
@@ -552,7 +550,6 @@ namespace EvnoTro.FMMedia
                     throw new ObjectDisposedException("OpusDecoder");
                 }
                 int bytesPerSample = pcmBitDepth/8 ;
-                int frameSize = inputFrameSize;
 
                 IntPtr inOpusDataPtr=IntPtr.Zero;
                 IntPtr outDataPtr=IntPtr.Zero;
@@ -560,16 +557,14 @@ namespace EvnoTro.FMMedia
                 try
                 {
                     inOpusDataPtr=FMCoreTools.ConvertToIntPtr(inputOpusData);
-                    outDataPtr=Marshal.AllocHGlobal(frameSize * InputChannels * bytesPerSample);
+                    outDataPtr=Marshal.AllocHGlobal(inputFrameSize * InputChannels * bytesPerSample);
 
-                    int decodeResult=fmopus_decoder_decode(decoder,inOpusDataPtr,inputOpusData.Length,outDataPtr,frameSize,pcmBitDepth);
+                    int decodeResult=fmopus_decoder_decode(decoder,inOpusDataPtr,inputOpusData.Length,outDataPtr,inputFrameSize,pcmBitDepth);
                     if(decodeResult<0)
                     { 
                         return null;
                     }
-                    var pcmBytes=FMCoreTools.ConvertToByteArray(outDataPtr,decodeResult * InputChannels * bytesPerSample);
-
-                    return pcmBytes;
+                    return FMCoreTools.ConvertToByteArray(outDataPtr,decodeResult * InputChannels * bytesPerSample);
                 }
                 catch(Exception ex)
                 {
