@@ -80,14 +80,14 @@ namespace EvnoTro.FMMedia
             {
                 Label = inputLabel;
                 Callback = inputCallback;
-                bool state = false;
+                bool isSuccess = false;
                 try
                 {
                     tjHandle = fmjpeg_encoder_create();
                     int rc = fmjpeg_encoder_open(tjHandle);
                     if (tjHandle != IntPtr.Zero && rc == 0)
                     {
-                        state = true;
+                        isSuccess = true;
                     }
                     if (rc != 0)
                     {
@@ -102,8 +102,8 @@ namespace EvnoTro.FMMedia
                 {
                     fmjpeg_encoder_close(tjHandle);
                 }
-                Ready = state;
-                return state;
+                Ready = isSuccess;
+                return isSuccess;
             }
 
             public override void Encode(byte[] inputRawData, int inputWidth, int inputHeight, int inputQuality, FMMediaCompressionMode compressionMode, bool asyncMode)
@@ -254,14 +254,14 @@ namespace EvnoTro.FMMedia
                 Label = inputLabel;
                 Callback = inputCallback;
                 InitAsyncTokenSource();
-                bool state = false;
+                bool isSuccess = false;
                 try
                 {
                     tjHandle = fmjpeg_decoder_create();
                     int rc = fmjpeg_decoder_open(tjHandle);
                     if (tjHandle != IntPtr.Zero && rc == 0)
                     {
-                        state = true;
+                        isSuccess = true;
                     }
                     if (rc != 0)
                     {
@@ -274,8 +274,8 @@ namespace EvnoTro.FMMedia
                 {
                     fmjpeg_decoder_close(tjHandle);
                 }
-                Ready = state;
-                return state;
+                Ready = isSuccess;
+                return isSuccess;
             }
 
             public override void Decode(byte[] inputJPEGBuffer, bool asyncMode)
