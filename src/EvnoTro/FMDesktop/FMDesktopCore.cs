@@ -92,17 +92,17 @@ namespace EvnoTro.FMDesktop
             // bounded if the upload loop falls behind.
             if (appendQueueFrameDataArray.Count > 2)
             {
-                if (appendQueueFrameDataArray.TryDequeue(out FMDesktopFrame frame0))
+                if (appendQueueFrameDataArray.TryDequeue(out FMDesktopFrame oldest))
                 {
-                    frame0.Dispose();
+                    oldest.Dispose();
                 }
             }
 
-            FMDesktopFrame frameTemp = new FMDesktopFrame();
+            FMDesktopFrame frame = new FMDesktopFrame();
             // The pixels are copied because the capture buffer belongs to the capture callback.
-            frameTemp.RGBPtr    = FMCoreTools.CopyToIntPtr(ptr, length);
-            frameTemp.RGBLength = length;
-            appendQueueFrameDataArray.Enqueue(frameTemp);
+            frame.RGBPtr    = FMCoreTools.CopyToIntPtr(ptr, length);
+            frame.RGBLength = length;
+            appendQueueFrameDataArray.Enqueue(frame);
 
         }
 
@@ -116,14 +116,14 @@ namespace EvnoTro.FMDesktop
             result.RGBPtr = IntPtr.Zero;
             result.RGBLength = 0;
 
-            while (appendQueueFrameDataArray.TryDequeue(out FMDesktopFrame frameTemp))
+            while (appendQueueFrameDataArray.TryDequeue(out FMDesktopFrame frame))
             {
                 if(result.RGBPtr != IntPtr.Zero)
                 {
                     Marshal.FreeHGlobal(result.RGBPtr);
                 }
 
-                result = frameTemp;
+                result = frame;
             }
             return result;
         }
@@ -188,9 +188,9 @@ namespace EvnoTro.FMDesktop
         {
             for (int index = 0; index < textureFrameArray.Length; index++)
             {
-                while (appendQueueFrameDataArray.TryDequeue(out FMDesktopFrame frame0))
+                while (appendQueueFrameDataArray.TryDequeue(out FMDesktopFrame frame))
                 {
-                    frame0.Dispose();
+                    frame.Dispose();
                 }
 
                 if (textureFrameArray[index] != null)
@@ -213,18 +213,18 @@ namespace EvnoTro.FMDesktop
             bool result = false;
             if (appendQueueFrameDataArray.IsEmpty == false)
             {
-                FMDesktopFrame frameTemp = DequeueLatestFrameData();
+                FMDesktopFrame frame = DequeueLatestFrameData();
 
                 try
                 {
-                    if (frameTemp != null && frameTemp.RGBPtr != IntPtr.Zero)
+                    if (frame != null && frame.RGBPtr != IntPtr.Zero)
                     {
-                        frameTemp.RGBNativeArray = EvnoTro.FMCoreTools.ConvertToNativeArray(frameTemp.RGBPtr, frameTemp.RGBLength, Allocator.TempJob);
+                        frame.RGBNativeArray = EvnoTro.FMCoreTools.ConvertToNativeArray(frame.RGBPtr, frame.RGBLength, Allocator.TempJob);
 
                         updateTextureFrameID();
 
                         FMDesktopCore.CheckTextureResolution(ref textureFrameArray[textureFrameID_current], FrameWidth, FrameHeight);
-                        textureFrame.LoadRawTextureData<byte>(frameTemp.RGBNativeArray);
+                        textureFrame.LoadRawTextureData<byte>(frame.RGBNativeArray);
                         textureFrame.Apply(false);
                         
                         // The ready index moves only after Apply succeeds, so readers never see a
@@ -252,8 +252,8 @@ namespace EvnoTro.FMDesktop
                 finally
                 {
                     // Frees both the unmanaged copy and the TempJob NativeArray on every path.
-                    if(frameTemp != null)
-                        frameTemp.Dispose();
+                    if(frame != null)
+                        frame.Dispose();
                 }
 
             }
@@ -384,18 +384,18 @@ namespace EvnoTro.FMDesktop
             // directly.
             if (appendQueueFrameDataArray.Count > 2)
             {
-                if (appendQueueFrameDataArray.TryDequeue(out FMDesktopFrame frame0))
+                if (appendQueueFrameDataArray.TryDequeue(out FMDesktopFrame oldest))
                 {
-                    if (frame0.RGBPtr != IntPtr.Zero)
+                    if (oldest.RGBPtr != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(frame0.RGBPtr);
+                        Marshal.FreeHGlobal(oldest.RGBPtr);
                     }
                 }
             }
-            FMDesktopFrame frameTemp = new FMDesktopFrame();
-            frameTemp.RGBPtr = FMCoreTools.CopyToIntPtr(ptr, length);
-            frameTemp.RGBLength = length;
-            appendQueueFrameDataArray.Enqueue(frameTemp);
+            FMDesktopFrame frame = new FMDesktopFrame();
+            frame.RGBPtr = FMCoreTools.CopyToIntPtr(ptr, length);
+            frame.RGBLength = length;
+            appendQueueFrameDataArray.Enqueue(frame);
         }
 
         public FMDesktopFrame DequeueLatestFrameData()
@@ -404,14 +404,14 @@ namespace EvnoTro.FMDesktop
             result.RGBPtr = IntPtr.Zero;
             result.RGBLength = 0;
 
-            while (appendQueueFrameDataArray.TryDequeue(out FMDesktopFrame frameTemp))
+            while (appendQueueFrameDataArray.TryDequeue(out FMDesktopFrame frame))
             {
 
                 if (result.RGBPtr != IntPtr.Zero)
                 {
                     Marshal.FreeHGlobal(result.RGBPtr);
                 }
-                result = frameTemp;
+                result = frame;
             }
             return result;
         }
@@ -456,10 +456,10 @@ namespace EvnoTro.FMDesktop
             {
                 fmmonitors[index].DecreaseRequestUpdateCount();
 
-                int ByteLength = fmmonitors[index].FrameWidth * fmmonitors[index].FrameHeight * fmmonitors[index].FrameStride;
+                int byteLength = fmmonitors[index].FrameWidth * fmmonitors[index].FrameHeight * fmmonitors[index].FrameStride;
 
                 if(!stoppedOrCancelled())
-                    fmmonitors[index].EnqueueFrameDataArray(img.Data, ByteLength);
+                    fmmonitors[index].EnqueueFrameDataArray(img.Data, byteLength);
             }
 
         }
@@ -517,9 +517,9 @@ namespace EvnoTro.FMDesktop
         {
             for (int index = 0; index < textureCursorArray.Length; index++)
             {
-                while (appendQueueFrameDataArray.TryDequeue(out FMDesktopFrame frame0))
+                while (appendQueueFrameDataArray.TryDequeue(out FMDesktopFrame frame))
                 {
-                    frame0.Dispose();   
+                    frame.Dispose();   
                 }
 
                 if (textureCursorArray[index] != null)
@@ -559,18 +559,18 @@ namespace EvnoTro.FMDesktop
                 if (!stoppedOrCancelled() && appendQueueFrameDataArray.Count > 0)
                 {
 
-                    FMDesktopFrame frameTemp = DequeueLatestFrameData();
+                    FMDesktopFrame frame = DequeueLatestFrameData();
 
                     try
                     {
-                        if (frameTemp != null && frameTemp.RGBPtr != IntPtr.Zero)
+                        if (frame != null && frame.RGBPtr != IntPtr.Zero)
                         {
-                            frameTemp.RGBNativeArray = EvnoTro.FMCoreTools.ConvertToNativeArray(frameTemp.RGBPtr, frameTemp.RGBLength, Allocator.TempJob);
+                            frame.RGBNativeArray = EvnoTro.FMCoreTools.ConvertToNativeArray(frame.RGBPtr, frame.RGBLength, Allocator.TempJob);
                             
                             updateTextureCursor();
 
                             FMDesktopCore.CheckTextureResolution(ref textureCursorArray[textureCursor_current], CursorWidth, CursorHeight);
-                            textureCursor.LoadRawTextureData<byte>(frameTemp.RGBNativeArray);
+                            textureCursor.LoadRawTextureData<byte>(frame.RGBNativeArray);
                             textureCursor.Apply(false);
 
                             textureCursor_ready = textureCursor_current;
@@ -593,8 +593,8 @@ namespace EvnoTro.FMDesktop
                     }
                     finally
                     {
-                        if (frameTemp != null)
-                            frameTemp.Dispose();
+                        if (frame != null)
+                            frame.Dispose();
                     }
                 }
 
