@@ -18,12 +18,12 @@ namespace EvnoTro.FMNetwork
         /// </summary>
         public static void EnqueuePacaket(byte[] inputSendByte, string inputTargetIP, FMSendType inputSendtype, bool inputReliable, ref ConcurrentQueue<FMPacket> _referenceQueue)
         {
-            FMPacket tmpPacket = new FMPacket();
-            tmpPacket.SendByte = inputSendByte;
-            tmpPacket.TargetIP = inputTargetIP;
-            tmpPacket.SendType = inputSendtype;
-            tmpPacket.Reliable = inputReliable;
-            _referenceQueue.Enqueue(tmpPacket);
+            FMPacket packet = new FMPacket();
+            packet.SendByte = inputSendByte;
+            packet.TargetIP = inputTargetIP;
+            packet.SendType = inputSendtype;
+            packet.Reliable = inputReliable;
+            _referenceQueue.Enqueue(packet);
         }
         #region Helper
         /// <summary>
