@@ -551,8 +551,6 @@ namespace EvnoTro
                 try
                 {
                     UpdateRTRGB(inputWidth, inputHeight, inputYUVMode);
-                    int checkWidth = texture2D_yuv.width;
-                    int checkHeight = texture2D_yuv.height;
                     texture2D_yuv.LoadRawTextureData(nativeArray);
                     // makeNoLongerReadable is false so the CPU copy stays writable for the next
                     // frame's upload.

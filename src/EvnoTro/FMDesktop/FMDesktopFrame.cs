@@ -12,7 +12,6 @@ namespace EvnoTro.FMDesktop
     {
         public void Dispose()
         {
-            _ = RGBNativeArray;
             if (RGBNativeArray.IsCreated)
             {
                 // The property is reset to default after disposal so a second Dispose skips it
