@@ -17,7 +17,6 @@ namespace Prirarix.Runtime.Agora
         public override void OnUserJoined(RtcConnection connection, uint remoteUid, int elapsed)
         {
             LogSystem.Log($"On user joined: uid {remoteUid}, elapsed {elapsed}");
-            uint uid = connection.localUid;
         }
 
         public override void OnUserOffline(RtcConnection connection, uint uid, USER_OFFLINE_REASON_TYPE reason)

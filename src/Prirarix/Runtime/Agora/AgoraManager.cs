@@ -519,11 +519,9 @@ namespace Prirarix.Runtime.Agora
         {
             lock (_engineLock)
             {
-                string loopbackDeviceName = deviceName;
-
                 _isLoopbackEnabledForTheFirstTime = true;
 
-                int result = _agoraEngine.EnableLoopbackRecording(isEnabled, loopbackDeviceName);
+                int result = _agoraEngine.EnableLoopbackRecording(isEnabled, deviceName);
 
                 if (isEnabled)
                 {

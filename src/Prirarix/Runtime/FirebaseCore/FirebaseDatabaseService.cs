@@ -344,10 +344,9 @@ namespace Prirarix.Runtime.FirebaseCore
             try
             {
                 var roomSnapshotResult = await TryGetRoomSnapshot(roomName);
-                var snapshot = roomSnapshotResult;
                 // False for a bad name, a read error, or a room that does not exist. In each case
                 // the stale session values are checked below.
-                bool isRoomExist = roomSnapshotResult.IsSuccess && snapshot?.Output != null && snapshot.Output.Exists;
+                bool isRoomExist = roomSnapshotResult.IsSuccess && roomSnapshotResult?.Output != null && roomSnapshotResult.Output.Exists;
 
                 if (!isRoomExist)
                 {

@@ -64,8 +64,7 @@ namespace Prirarix.Runtime.FirebaseCore
         /// </summary>
         private void StartListen(string roomName)
         {
-            Task task = StartListenAsync(roomName);
-            task.Except();
+            StartListenAsync(roomName).Except();
         }
         
         public async Task StartListenAsync(string roomName)

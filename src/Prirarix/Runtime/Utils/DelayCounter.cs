@@ -14,8 +14,7 @@ namespace Prirarix.Runtime.Utils
 
         public void StartDelayCounting(float delaySeconds, Action onDelayElapsed)
         {
-            Task task = StartDelayCountingAsync(delaySeconds, onDelayElapsed);
-            task.Except();
+            StartDelayCountingAsync(delaySeconds, onDelayElapsed).Except();
         }
         
         private async Task StartDelayCountingAsync(float delaySeconds, Action onDelayElapsed)
