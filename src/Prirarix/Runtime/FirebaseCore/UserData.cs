@@ -91,12 +91,12 @@ namespace Prirarix.Runtime.FirebaseCore
 
             // Parsing through ToString covers Firestore returning integers as long. A value that
             // is negative or above uint.MaxValue counts as missing and is replaced with 0.
-            AgoraStreamerUserId = dictionaryData.TryGetValue("agoraStreamerUserId", out var agoraStreamerUserId) && uint.TryParse(agoraStreamerUserId.ToString(), out var result)
-                ? result
+            AgoraStreamerUserId = dictionaryData.TryGetValue("agoraStreamerUserId", out var agoraStreamerUserId) && uint.TryParse(agoraStreamerUserId.ToString(), out var parsedStreamerUserId)
+                ? parsedStreamerUserId
                 : GenerateDefaultAgoraStreamerUserId(out generateNewData);
             
-            AgoraReceiverUserId = dictionaryData.TryGetValue("agoraReceiverUserId", out var agoraReceiverUserId) && uint.TryParse(agoraReceiverUserId.ToString(), out var result1)
-                ? result1
+            AgoraReceiverUserId = dictionaryData.TryGetValue("agoraReceiverUserId", out var agoraReceiverUserId) && uint.TryParse(agoraReceiverUserId.ToString(), out var parsedReceiverUserId)
+                ? parsedReceiverUserId
                 : GenerateDefaultAgoraReceiverUserId(out generateNewData);
             
             SharingScreenIp = dictionaryData.TryGetValue("sharingScreenIp", out var sharingScreenIp)
