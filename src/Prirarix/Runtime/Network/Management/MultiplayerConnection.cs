@@ -239,9 +239,9 @@ namespace Prirarix.Runtime.Network.Management
 
                 // These flags are true when that link is down; either one alone tears down the
                 // whole connection.
-                bool agoraConnectedCheck = !_agoraManager.IsConnectedOrConnecting;
-                bool databaseConnectedCheck = !_firebaseDatabaseService.IsConnectedToRoom;
-                if (agoraConnectedCheck || databaseConnectedCheck)
+                bool isAgoraDisconnected = !_agoraManager.IsConnectedOrConnecting;
+                bool isDatabaseDisconnected = !_firebaseDatabaseService.IsConnectedToRoom;
+                if (isAgoraDisconnected || isDatabaseDisconnected)
                 {
                     // Queued rather than awaited, because this method still holds the lock.
                     Disconnect();
