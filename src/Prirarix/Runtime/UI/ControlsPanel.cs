@@ -300,11 +300,11 @@ namespace Prirarix.Runtime.UI
                 // dropdown index.
                 if (screen.type == ScreenCaptureSourceType.ScreenCaptureSourceType_Screen)
                 {
-                    TMP_Dropdown.OptionData OptionData = new TMP_Dropdown.OptionData
+                    TMP_Dropdown.OptionData optionData = new TMP_Dropdown.OptionData
                     {
                         text = screen.sourceName
                     };
-                    _screensDropdown.options.Add(OptionData);
+                    _screensDropdown.options.Add(optionData);
                 }
             }
             _screensDropdown.RefreshShownValue();
