@@ -69,10 +69,10 @@ namespace Prirarix.Runtime.UI
 
             // Opening reads the current connection state. Afterward the connection events keep the
             // controls in sync.
-            var isConnectedOrConnecting = _multiplayerConnection.IsConnected;
+            var isConnected = _multiplayerConnection.IsConnected;
             // User must be signed in when this opens, or this line throws.
             var isLoggedInAnonymously = _firebaseAuthService.User.IsAnonymous;
-            SetElementsIntactableStateFromMultiplayerConnectionState(isConnectedOrConnecting);
+            SetElementsIntactableStateFromMultiplayerConnectionState(isConnected);
             
             // Guests may register but get no avatar link. Registered users get the reverse.
             _avatarCreatorButton.gameObject.SetActive(!isLoggedInAnonymously);
