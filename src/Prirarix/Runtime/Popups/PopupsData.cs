@@ -20,13 +20,7 @@ namespace Prirarix.Runtime.Popups
         {
             get
             {
-                PopupData popupData = _popups.FirstOrDefault(data => data.PopupType == type);
-                if (popupData == null)
-                {
-                    return null;
-                }
-
-                return popupData;
+                return _popups.FirstOrDefault(data => data.PopupType == type);
             }
         }
     }
