@@ -49,10 +49,7 @@ namespace EvnoTro
                 GameObject.Destroy(rt_yuv);
                 GameObject.Destroy(texture2D_yuv);
                 GameObject.Destroy(MatRGB2YUV);
-                if (nativeArrayYUV.IsCreated)
-                {
-                    nativeArrayYUV = default;
-                }
+                nativeArrayYUV = default;
             }
 
             public void Close()
@@ -226,10 +223,7 @@ namespace EvnoTro
                                     nativeArrayYUV = request.GetData<byte>(0);
                                     FMCoreTools.NativeArrayCopyTo(nativeArrayYUV, ref rawTextureData);
                                     callback.Invoke(rawTextureData);
-                                    if (nativeArrayYUV.IsCreated)
-                                    {
-                                        nativeArrayYUV = default;
-                                    }
+                                    nativeArrayYUV = default;
                                 }
                                 else
                                 {

@@ -298,14 +298,11 @@ namespace Prirarix.Runtime.UI
             {
                 // Only whole screens are kept in _screens, so OnScreenChanged can index it by
                 // dropdown index.
-                if (screen.type == ScreenCaptureSourceType.ScreenCaptureSourceType_Screen)
+                TMP_Dropdown.OptionData optionData = new TMP_Dropdown.OptionData
                 {
-                    TMP_Dropdown.OptionData optionData = new TMP_Dropdown.OptionData
-                    {
-                        text = screen.sourceName
-                    };
-                    _screensDropdown.options.Add(optionData);
-                }
+                    text = screen.sourceName
+                };
+                _screensDropdown.options.Add(optionData);
             }
             _screensDropdown.RefreshShownValue();
             
